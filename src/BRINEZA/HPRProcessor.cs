@@ -3112,6 +3112,8 @@ namespace BRINEZA
                         }
                     }
                 }
+                // An object without stems in this report has no species group and nothing to estimate.
+                if (SpeciesGroups.Count == 0) return;
                 //findout which speciesgroup aktuell är belonging to the object, retrieve the structure 
                 SpeciesGroupClass aktuell = SpeciesGroups[0];
                 int aktuellgroupkey = aktuell.SpeciesGroupKey;
