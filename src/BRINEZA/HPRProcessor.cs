@@ -812,10 +812,10 @@ namespace BRINEZA
                                         sprucevolume.Clear();
                                         for (i = k; i < upperlimit; i++)
                                         {
-                                            stemclasslist[i].SiteIndex = det.DefaultSI;
-                                            stemclasslist[i].SIPine = det.SIPine;
                                             if (stemclasslist[i].ObjectKey == det.ObjectKey)
                                             {
+                                                stemclasslist[i].SiteIndex = det.DefaultSI;
+                                                stemclasslist[i].SIPine = det.SIPine;
                                                 if (stemclasslist[i].Species == 1)
                                                 {
                                                     pinevolume.Add((int)(Math.Round(stemclasslist[i].Height)));
@@ -849,10 +849,11 @@ namespace BRINEZA
                                         if (MaxStemValue > 0)
                                         {
                                             for (i = k; i < upperlimit; i++)
-                                            {
-                                                stemclasslist[i].SiteIndex = MaxStemValue;
-                                                stemclasslist[i].SIPine = MaxIsPine;
-                                            }
+                                                if (stemclasslist[i].ObjectKey == det.ObjectKey)
+                                                {
+                                                    stemclasslist[i].SiteIndex = MaxStemValue;
+                                                    stemclasslist[i].SIPine = MaxIsPine;
+                                                }
                                         }
 
                                     }
@@ -1984,16 +1985,17 @@ namespace BRINEZA
 
                                     if (ga.valid && ga.IsInside(meanlat, meanlong))
                                     {
-                                        // Among matching items with a positive area, each match
-                                        // with a positive area replaces the chosen item.
-                                        // PreviousValue records the smallest such area.
+                                        // Among matching items with a positive area, the
+                                        // smallest wins. PreviousValue records its area.
                                         if (ga.size > 0)
                                         {
                                             if (PreviousValue == 0 | ga.size < PreviousValue)
+                                            {
                                                 PreviousValue = ga.size;
-                                            PreviousLat = ga.latmax;
-                                            PrevioustLong = ga.longmin;
-                                            XSettingsItem = ga.SettingsItem;
+                                                PreviousLat = ga.latmax;
+                                                PrevioustLong = ga.longmin;
+                                                XSettingsItem = ga.SettingsItem;
+                                            }
                                         }
                                         else if (PreviousValue == 0 & ((PreviousLat == 0 | ga.latmax < PreviousLat)))
                                         {
@@ -2874,7 +2876,7 @@ namespace BRINEZA
 
                             log.Length = int.Parse(LogElement.Descendants(ns + "LogLength").First().Value);
 
-                            if (LogElement.Descendants(ns + "ProductKey") != null)
+                            if (LogElement.Descendants(ns + "ProductKey").Count() > 0)
                             {
                                 log.ProductKey = int.Parse(LogElement.Descendants(ns + "ProductKey").First().Value);
                             }
@@ -3019,9 +3021,9 @@ namespace BRINEZA
                         {
                             if (spc.StemValuesListIndex >= 0)
                             {
-                                // Auto learns only when the object has stems that need estimating.
-                                // Always learns regardless, and Never has no optimized classes.
-                                if ((StemValuesList[spc.StemValuesListIndex].Optimization == StemValuesEntry.OptimizationEnum.Auto && NonSingleTreeProcessedStems) | StemValuesList[spc.StemValuesListIndex].Optimization == StemValuesEntry.OptimizationEnum.Always)
+                                // Auto and Always learn here. Never has no optimized classes.
+                                // StemValuesOptimizationFinish decides whether Auto uses them.
+                                if (StemValuesList[spc.StemValuesListIndex].Optimization == StemValuesEntry.OptimizationEnum.Auto | StemValuesList[spc.StemValuesListIndex].Optimization == StemValuesEntry.OptimizationEnum.Always)
                                 {
                                     if (stemclass.Height != 0)
                                     {
@@ -3099,7 +3101,8 @@ namespace BRINEZA
                         StemValuesEntry.StemValues ssv = SVE.StemOptimizedValues[j];
                         StemValuesEntry.StemValues sdsv = SVE.StemDefaultValues[j];
                         // Classes with fewer than 3 learned stems keep the configured defaults.
-                        if (ssv.SampleCount >= 3)
+                        // Auto uses learned values only when the object has stems that need estimating.
+                        if (ssv.SampleCount >= 3 && (SVE.Optimization != StemValuesEntry.OptimizationEnum.Auto || NonSingleTreeProcessedStems))
                         {
                             sdsv.TreeHeight = ssv.TreeHeight;
                             sdsv.HeightLastCut = ssv.HeightLastCut;
@@ -3273,7 +3276,6 @@ namespace BRINEZA
                                     xresults.Add(ri);
                                     calcedsomething = true;
                                 }
-                                else calcedsomething = false;                               
                             }
                         }
                     }

@@ -51,16 +51,21 @@ namespace BRINEZA.Tests
             Assert.Equal("A", (string)ExportedSettings(processed, 2).Element(Ns + "BRINEZASettingsID"));
         }
 
+        static XElement Restriction(double north, double west, double south, double east)
+        {
+            return E("GeographicalRestriction", E("RestrictionPoint", E("Latitude", north), E("Longitude", west)),
+                E("RestrictionPoint", E("Latitude", south), E("Longitude", east)));
+        }
+
         [Theory]
         [InlineData(9, "0.4")]
         [InlineData(10, "0.5")]
-        public void AGeographicalItemIsChosenOnlyForTenOrMoreStemsWhoseMeanLiesInside(int stems, string chosenFraction)
+        public void AGeographicalItemIsChosenOnlyForTenOrMoreStemsWhoseMeanLiesInsideAndTheSmallestWins(int stems, string chosenFraction)
         {
-            XElement restriction = E("GeographicalRestriction",
-                E("RestrictionPoint", E("Latitude", 64), E("Longitude", 17)), E("RestrictionPoint", E("Latitude", 63), E("Longitude", 18)));
             XDocument settings = Settings(Block("Main",
                 E("BRINEZASettingsItem", E("ChipSolidVolumeFraction", 0.4), SpeciesGroup("Pine", Functions("Marklund1-Tall"))),
-                E("BRINEZASettingsItem", restriction, E("ChipSolidVolumeFraction", 0.5), SpeciesGroup("Pine", Functions("Marklund1-Tall"))),
+                E("BRINEZASettingsItem", Restriction(64, 17, 63, 18), E("ChipSolidVolumeFraction", 0.5), SpeciesGroup("Pine", Functions("Marklund1-Tall"))),
+                E("BRINEZASettingsItem", Restriction(66, 16.5, 62, 20), E("ChipSolidVolumeFraction", 0.6), SpeciesGroup("Pine", Functions("Marklund1-Tall"))),
                 StandardResults()));
 
             XDocument processed = Run(settings, Report(ObjectDefinition(1), Enumerable.Range(1, stems).Select(k => Pine(k, At(63.5, 17.5)))));
@@ -79,15 +84,18 @@ namespace BRINEZA.Tests
         }
 
         [Fact]
-        public void WithoutCoordinatesTheSiteIndexIsEstimatedInBlocksOf100Stems()
+        public void WithoutCoordinatesTheSiteIndexIsEstimatedInBlocksOf100StemsForEachObjectApart()
         {
-            XDocument report = Report(ObjectDefinition(1), Enumerable.Range(1, 200).Select(k => k <= 100 ? TallPine(k, null) : ShortPine(k, null)));
+            // Object 2's five pines share the second block with object 1 and are too few to estimate.
+            XDocument report = Report(ObjectDefinition(1), ObjectDefinition(2),
+                Enumerable.Range(1, 200).Select(k => k <= 100 ? TallPine(k, null) : ShortPine(k, null)), Enumerable.Range(201, 5).Select(k => Pine(k, null, 2)));
 
             List<XElement> stems = Stems(Run(EstimatingSettings(), report));
 
             Assert.NotEqual(EstimatedSiteIndex(stems[0]), EstimatedSiteIndex(stems[199]));
             Assert.All(stems.Take(100), stem => Assert.Equal(EstimatedSiteIndex(stems[0]), Info(stem, "DominantHeight")));
-            Assert.All(stems.Skip(100), stem => Assert.Equal(EstimatedSiteIndex(stems[199]), Info(stem, "DominantHeight")));
+            Assert.All(stems.Skip(100).Take(100), stem => Assert.Equal(EstimatedSiteIndex(stems[199]), Info(stem, "DominantHeight")));
+            Assert.All(stems.Skip(200), stem => Assert.Equal("T10", Info(stem, "DominantHeight")));
         }
 
         [Fact]
@@ -136,6 +144,7 @@ namespace BRINEZA.Tests
 
         #region - Estimation of stems that are not single-tree processed
         [Theory]
+        [InlineData("Auto")]
         [InlineData("Always")]
         [InlineData("Never")]
         public void StemsNotSingleTreeProcessedGetTheirValuesFromTheirDBHClass(string optimization)
@@ -146,9 +155,9 @@ namespace BRINEZA.Tests
 
             List<XElement> stems = Stems(Run(StandardSettings(optimization), Report(ObjectDefinition(1), Pine(1), Pine(2), Pine(3), multi, felled)));
 
-            // Under Always the class from 200 learns the three measured pines' height; under Never
-            // it keeps its default of 2100.
-            string height = optimization == "Always" ? Info(stems[0], "TreeHeight") : "2100";
+            // Under Auto and Always the class from 200 learns the three measured pines' height;
+            // under Never it keeps its default of 2100.
+            string height = optimization == "Never" ? "2100" : Info(stems[0], "TreeHeight");
             Assert.Equal(height, Info(stems[3], "TreeHeight"));
             Assert.Equal(height, Info(stems[4], "TreeHeight"));
             // 270 at height 80 with the class taper of 30 % gives 270 - 0.3 × (130 - 80) = 255.
@@ -187,13 +196,25 @@ namespace BRINEZA.Tests
         public void BioEnergyAdaptedSubsetsAreSkippedForStemsWithoutAdaption()
         {
             XDocument settings = Settings(Block("Main", Item("Fixed", "T26"),
-                E("ResultRequest", StemBiomass("Adapted", "Harvested_BioEnergyAdapted", "Dry weight"), StemInfo("TreeHeight"))));
+                E("ResultRequest", StemInfo("TreeHeight"), StemBiomass("Adapted", "Harvested_BioEnergyAdapted", "Dry weight"))));
             XElement adapted = Stem(2, 1, STP, null, Processed(280, 490, 220, 430, 150), 1, E("BioEnergyAdaption", "Logging residues"));
 
             List<XElement> stems = Stems(Run(settings, Report(ObjectDefinition(1), Pine(1), adapted)));
 
             Assert.Null(Biomass(stems[0], "Adapted"));
+            Assert.NotNull(Info(stems[0], "TreeHeight"));
             Assert.NotNull(Biomass(stems[1], "Adapted"));
+        }
+
+        [Fact]
+        public void ALogWithoutProductKeyIsStillProcessed()
+        {
+            XElement body = Processed(280, 490, 220, 430, 150);
+            body.Element(Ns + "Log").Element(Ns + "ProductKey").Remove();
+
+            XElement stem = Stems(Run(StandardSettings(), Report(ObjectDefinition(1), Stem(1, 1, STP, null, body))))[0];
+
+            Assert.NotNull(Biomass(stem, "Residues"));
         }
 
         [Fact]
