@@ -997,12 +997,20 @@ namespace BRINEZA
                         {
                             processmessage += "BRINEZA settings document could not be loaded " + Environment.NewLine + e.Message + Environment.NewLine;
                         }
+                        catch (IOException e)
+                        {
+                            processmessage += "BRINEZA settings document could not be loaded " + Environment.NewLine + e.Message + Environment.NewLine;
+                        }
 
                         try
                         {
                             XHPRDoc = XDocument.Load(ti.HPRRef);
                         }
                         catch (XmlException e)
+                        {
+                            processmessage += "HPR message could not be loaded" + Environment.NewLine + e.Message + Environment.NewLine;
+                        }
+                        catch (IOException e)
                         {
                             processmessage += "HPR message could not be loaded" + Environment.NewLine + e.Message + Environment.NewLine;
                         }
@@ -1015,9 +1023,9 @@ namespace BRINEZA
                             try
                             {
                                 Process();
-                                // The report file in ti.HPRRef is overwritten in place.
-                                SerializeXDocumentToFile(XHPRDoc, ti.HPRRef);
-                                if (onProcessTaskDoneEvent != null) onProcessTaskDoneEvent(this, new ProcessTaskEventArgs(false, ti, processmessage));
+                                // The report file in ti.HPRRef is overwritten in place. A failed write is reported as an error.
+                                bool saved = SerializeXDocumentToFile(XHPRDoc, ti.HPRRef);
+                                if (onProcessTaskDoneEvent != null) onProcessTaskDoneEvent(this, new ProcessTaskEventArgs(!saved, ti, processmessage));
                             }
                             catch
                             {
@@ -3123,7 +3131,7 @@ namespace BRINEZA
 
                 foreach (int i in NonSingleTreeProcIndex)
                 {
-                    if (aktuellgroupkey != stemclasslist[i].SpeciesGroupKey) aktuell = GetSpeciesGroupClass(stemclasslist[i].SpeciesGroupKey); // dont retreive for each row if is has not changed
+                    if (aktuellgroupkey != stemclasslist[i].SpeciesGroupKey) { aktuell = GetSpeciesGroupClass(stemclasslist[i].SpeciesGroupKey); aktuellgroupkey = aktuell.SpeciesGroupKey; } // dont retreive for each row if is has not changed
                     if (aktuell.StemValuesListIndex >= 0)
                     {
                         // A DBH of 0 or 1 counts as missing. Such stems are placed in a class by

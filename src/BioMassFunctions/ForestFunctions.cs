@@ -1251,9 +1251,8 @@ namespace BioMassFunctions {
 					D2 = stem.Logs[0].DiaTOB;
 					L1 = (double) (stem.Logs[0].Length * 0.5);
 				}
-				// Returns 0 when the two points coincide, which would divide by zero, and also
-				// when X equals L2.
-				if((L2 - L1) * (L2 - (double) X) == 0)
+				// Returns 0 when the two points coincide, which would divide by zero.
+				if(L2 - L1 == 0)
 					return 0;
 				else
 					return D1 + ((D2 - D1) / (L2 - L1)) * (L2 - (double)X);
@@ -1318,8 +1317,10 @@ namespace BioMassFunctions {
 				DPW = DPW / 100.0; // dm
 				// When DPW is already thinner than the limit, the whole top counts as the part
 				// above the limit.
-				if(DPW < Limit)
+				if(DPW < Limit) {
 					Limit = DPW;
+					H50 = 0;
+				}
 				if(ReturnTopAbove50) {
 					//'-------------------------------------------------------------------
 					//'Cone volume function Kellomäki et al 1979, for topAbove
@@ -1348,8 +1349,10 @@ namespace BioMassFunctions {
 				HPW = HPW / 10.0; // Convert to dm
 				H50 = H50 / 10.0; // Convert to dm
 				DPW = DPW / 100.0; // dm
-				if(DPW < Limit)
+				if(DPW < Limit) {
 					Limit = DPW;
+					H50 = 0;
+				}
 				if(ReturnTopAboveLimit) {
 					//'-------------------------------------------------------------------
 					//'Cone volume function Kellomäki et al 1979, for topAbove

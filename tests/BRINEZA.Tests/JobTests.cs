@@ -172,18 +172,27 @@ namespace BRINEZA.Tests
             Assert.Equal(100, progress);
         }
 
-        [Fact]
-        public void ProcessTask_ReportsAnErrorForAnUnparsableReport()
+        [Theory]
+        [InlineData("unparsable", "HPR message could not be parsed")]
+        [InlineData("missing", "BRINEZA settings document could not be loaded")]
+        [InlineData("locked", "Error writing HPR file")]
+        public void ProcessTask_ReportsAnErrorForAReportThatCannotBeReadOrWritten(string fault, string reason)
         {
-            var task = new TaskInfo("task", StandardSettings().ToString(), "<HarvestedProduction", TaskInfo.RefTypes.BothText, false);
+            string report = Write("report.xml", StandardReport());
+            var task = fault == "unparsable" ? new TaskInfo("task", StandardSettings().ToString(), "<HarvestedProduction", TaskInfo.RefTypes.BothText, false)
+                : new TaskInfo("task", fault == "missing" ? Path.Combine(dir, "missing.xml") : Write("settings.xml", StandardSettings()), report, TaskInfo.RefTypes.BothFile, false);
             var processor = new HPRProcessor();
             ProcessTaskEventArgs done = null;
+            FileStream lockedReport = null;
             processor.onProcessTaskDoneEvent += (sender, e) => done = e;
+            // The report is locked once processing is done, just before it is written back.
+            processor.onProgressEvent += (sender, e) => { if (fault == "locked" && e.Value == 100) lockedReport = new FileStream(report, FileMode.Open, FileAccess.Read, FileShare.None); };
 
             processor.ProcessTask(task);
+            lockedReport?.Dispose();
 
             Assert.True(done.error);
-            Assert.Contains("HPR message could not be parsed", done.processinfo);
+            Assert.Contains(reason, done.processinfo);
         }
     }
 }

@@ -163,6 +163,19 @@ namespace BRINEZA.Tests
             // 270 at height 80 with the class taper of 30 % gives 270 - 0.3 × (130 - 80) = 255.
             Assert.Equal("255", Info(stems[4], "DBHCorrected"));
         }
+
+        [Fact]
+        public void AStemNotSingleTreeProcessedGetsTheClassOfItsOwnSpeciesGroupAfterAnotherGroupsStem()
+        {
+            // Spruce has no stem defaults, so a pine that took spruce's group would not be estimated.
+            XDocument settings = Settings(Block("Main", E("BRINEZASettingsItem", SpeciesGroup("Pine", Functions("Marklund1-Tall")),
+                E("BRINEZASpeciesGroup", E("SpeciesGroupInfo", "Spruce"), Functions("Marklund1-Gran"))), StemDefaults("Never"), StandardResults()));
+            Func<int, int, XElement> multi = (key, group) => Stem(key, group, "MultiTreeProcessing", null, E("MultiTreeProcessedStem", E("StemBunchKey", key), E("DBH", 260)));
+
+            List<XElement> stems = Stems(Run(settings, Report(ObjectDefinition(1), Pine(1), multi(2, 2), multi(3, 1))));
+
+            Assert.Equal("2100", Info(stems[2], "TreeHeight"));
+        }
         #endregion
 
         #region - Results
