@@ -1606,7 +1606,7 @@ namespace BRINEZA
                 /// Set when a species group links to this entry. Only used entries are exported by
                 /// the "Default and StemDefaultValues" copy mode.
                 /// </summary>
-                public bool Úsed = false;
+                public bool Used = false;
                 public OptimizationEnum Optimization = OptimizationEnum.Auto;
                 public List<StemValues> StemDefaultValues = new List<StemValues>();
                 /// <summary>
@@ -1716,11 +1716,11 @@ namespace BRINEZA
                                     int n = points.Count();
                                     for (int i = 1; i + 1 < n; i++)
                                     {
-                                        double v1long = points[i].Lat - points[0].Lat;
-                                        double v1lat = points[i].Long - points[0].Long;
-                                        double v2long = points[i + 1].Lat - points[0].Lat;
-                                        double v2lat = points[i + 1].Long - points[0].Long;
-                                        double cross = (v1long * v2lat) - (v2long * v1lat);
+                                        double v1lat = points[i].Lat - points[0].Lat;
+                                        double v1long = points[i].Long - points[0].Long;
+                                        double v2lat = points[i + 1].Lat - points[0].Lat;
+                                        double v2long = points[i + 1].Long - points[0].Long;
+                                        double cross = (v1lat * v2long) - (v2lat * v1long);
                                         size = size + cross;
                                     }
                                     size = size / 2;
@@ -1753,21 +1753,21 @@ namespace BRINEZA
                     else if (points.Count >= 3)
                     {
                         int n = points.Count;
-                        int d = n - 1; //d=degree of polynomium=n-1
-                        bool IsInside = false;
+                        int prev = n - 1;
+                        bool inside = false;
                         for (int i = 0; i < points.Count; i++) //0-n, 1-0, 2-1 3-2
                         {
-                            // Ray-casting test. Each edge from points[d] to points[i] whose
+                            // Ray-casting test. Each edge from points[prev] to points[i] whose
                             // latitude span covers the point flips the result when the point lies
                             // west of the crossing. An odd count of crossings means inside.
-                            if ((points[i].Lat <= latitude & latitude < points[d].Lat) | (points[d].Lat <= latitude & latitude < points[i].Lat))                    
-                                if(longitude < (points[d].Long - points[i].Long) * (latitude - points[i].Lat) / (points[d].Lat - points[i].Lat) + points[i].Long)
+                            if ((points[i].Lat <= latitude & latitude < points[prev].Lat) | (points[prev].Lat <= latitude & latitude < points[i].Lat))                    
+                                if(longitude < (points[prev].Long - points[i].Long) * (latitude - points[i].Lat) / (points[prev].Lat - points[i].Lat) + points[i].Long)
                                 {
-                                    IsInside = !IsInside;
+                                    inside = !inside;
                                 }
-                            d = i;
+                            prev = i;
                         }
-                        return IsInside;
+                        return inside;
                     }
                     return false;
                 }
@@ -1960,7 +1960,7 @@ namespace BRINEZA
 
                             double PreviousValue = 0;
                             double PreviousLat = 0;
-                            double PrevioustLong = 0;
+                            double PreviousLong = 0;
                             bool useexactdefaultvalues = false;
 
                             // Fewer than 10 positioned stems is not enough to trust the mean. The
@@ -2001,20 +2001,20 @@ namespace BRINEZA
                                             {
                                                 PreviousValue = ga.size;
                                                 PreviousLat = ga.latmax;
-                                                PrevioustLong = ga.longmin;
+                                                PreviousLong = ga.longmin;
                                                 XSettingsItem = ga.SettingsItem;
                                             }
                                         }
                                         else if (PreviousValue == 0 & ((PreviousLat == 0 | ga.latmax < PreviousLat)))
                                         {
                                             PreviousLat = ga.latmax;
-                                            PrevioustLong = ga.longmin;
+                                            PreviousLong = ga.longmin;
                                             XSettingsItem = ga.SettingsItem;
                                         }
-                                        else if (PreviousValue == 0 & ((PrevioustLong == 0 | ga.longmin < PrevioustLong)))
+                                        else if (PreviousValue == 0 & ((PreviousLong == 0 | ga.longmin < PreviousLong)))
                                         {
                                             PreviousLat = ga.latmax;
-                                            PrevioustLong = ga.longmin;
+                                            PreviousLong = ga.longmin;
                                             XSettingsItem = ga.SettingsItem;
                                         }
                                     }
@@ -2508,7 +2508,7 @@ namespace BRINEZA
                                             // estimated.
                                             SGC.StemValuesListIndex = StemValuesList.FindIndex(svp => svp.StemDefaultsID == BRINEZASpeciesGroup.Element(ns + "StemDefaultsID").Value);
                                             if (SGC.StemValuesListIndex >= 0)
-                                                StemValuesList[SGC.StemValuesListIndex].Úsed = true;
+                                                StemValuesList[SGC.StemValuesListIndex].Used = true;
                                         }
 
                                     }
@@ -2669,12 +2669,12 @@ namespace BRINEZA
                         List<XElement> toremove = new List<XElement>();
                         for (int i = 0; i < StemValuesList.Count; i++)
                         {
-                            if (StemValuesList[i].Úsed)
+                            if (StemValuesList[i].Used)
                             {
                                 for (int j = 0; j < StemValuesList[i].StemDefaultValues.Count; j++)
                                 {
                                     //modify the list
-                                    if (StemValuesList[i].Úsed)
+                                    if (StemValuesList[i].Used)
                                     {
                                         var sdv = StemValuesList[i].StemDefaultValues[j];
                                         // Relies on StemValuesList having been filled from the
@@ -3234,31 +3234,31 @@ namespace BRINEZA
                             if (rr.rrtype == "StemInfo")
                             {
                                 //filter out results that is not valid for this stem based on the processingcategory
-                                bool validtoshow = false;
-                                // Here validtoshow means "suppress". Each category hides the
-                                // StemInfo titles that do not apply to it. For example,
-                                // single-tree-processed stems never show EstimatedStem.
+                                bool hide = false;
+                                // Each category hides the StemInfo titles that do not apply to
+                                // it. For example, single-tree-processed stems never show
+                                // EstimatedStem.
                                 switch (stemclasslist[stemindex].ProcessingCategory)
                                 {
                                     case StemClass.ProcessingCategories.SingleTreeProcessing:
-                                        validtoshow |= rr.title == "EstimatedStem";
+                                        hide |= rr.title == "EstimatedStem";
                                         break;
                                     case StemClass.ProcessingCategories.MultiTreeProcessing:
-                                        validtoshow |= rr.title == "StemJoined" || rr.title == "NoTop";
+                                        hide |= rr.title == "StemJoined" || rr.title == "NoTop";
                                         break;
                                     case StemClass.ProcessingCategories.SingleTreeFelling:
-                                        validtoshow |= rr.title == "StemJoined" || rr.title == "NoTop" || rr.title == "ProcessedStem";
+                                        hide |= rr.title == "StemJoined" || rr.title == "NoTop" || rr.title == "ProcessedStem";
                                         break;
                                     case StemClass.ProcessingCategories.MultiTreeFelling:
-                                        validtoshow |= rr.title == "StemJoined" || rr.title == "NoTop" || rr.title == "ProcessedStem";
+                                        hide |= rr.title == "StemJoined" || rr.title == "NoTop" || rr.title == "ProcessedStem";
                                         break;
 
                                 }
 
                                 //limit unusable warnings and DBH that has not been corrected
-                                validtoshow |= rr.title == "Warnings" && stemclasslist[stemindex].Warning == "";
-                                validtoshow |= rr.title == "DBHCorrected" && !stemclasslist[stemindex].DBHCorrected;
-                                if (!validtoshow)
+                                hide |= rr.title == "Warnings" && stemclasslist[stemindex].Warning == "";
+                                hide |= rr.title == "DBHCorrected" && !stemclasslist[stemindex].DBHCorrected;
+                                if (!hide)
                                 {
                                     XElement rt = new XElement(ns + rr.title);
                                     if (rr.title == "TreeHeight" | rr.title == "DominantHeight" | rr.title == "HeightToCrown" | rr.title == "EstimatedTop" | rr.title == "EstimatedStem" | rr.title == "ProcessedStem")
