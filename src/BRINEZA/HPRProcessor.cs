@@ -560,7 +560,7 @@ namespace BRINEZA
                         catch (NullReferenceException) { }
                         // At this point i still holds the definition index of the previous stem.
                         // That definition owns stem j-1, which is optimized below.
-                        int tempint = i;
+                        int previousdefinition = i;
                         int countobjdev = ObjectDefinition.Count();
                         for (i = 0; i < countobjdev; i++)
                         {
@@ -616,7 +616,7 @@ namespace BRINEZA
                                             }
                                     }
                                 }
-                                ObjectDefinition[tempint].StemValuesOptimization(ref stemclasslist, j - 1);
+                                ObjectDefinition[previousdefinition].StemValuesOptimization(ref stemclasslist, j - 1);
                             }
                         }
                         else
@@ -633,12 +633,12 @@ namespace BRINEZA
                     if(numberofstems > 0) ObjectDefinition[i].StemValuesOptimization(ref stemclasslist, numberofstems - 1);
 
                     if (onProgressEvent != null) onProgressEvent(this, new ProgressEventArgs(IDnum, "Estimating StemValues", 80, 100));
-                    foreach (var det in ObjectDefinition)
+                    foreach (var OD in ObjectDefinition)
                     {
                         // Only run after every stem has contributed to the class averages. Stems
                         // that are not single-tree processed are then filled in from those
                         // averages.
-                        det.StemValuesOptimizationFinish(ref stemclasslist);
+                        OD.StemValuesOptimizationFinish(ref stemclasslist);
                     }
 
                     //Copy settings till extension
@@ -650,18 +650,18 @@ namespace BRINEZA
                         OD.CopySettings();
                     }
                     if (onProgressEvent != null) onProgressEvent(this, new ProgressEventArgs(IDnum, "Determining site index", 80, 100));
-                    foreach (var det in ObjectDefinition)
+                    foreach (var OD in ObjectDefinition)
                     {
                         // Site index is worked out only for objects whose biomass functions or
                         // result requests need it, as set in PrepareSettings.
-                        if (det.SIneeded)
+                        if (OD.SIneeded)
                         {
-                            if (det.EstimateSI)
+                            if (OD.EstimateSI)
                             {
                                 // The spatial method is used only when every stem of the object
                                 // had usable coordinates. A single stem without them switches to
                                 // the sequential blocks below.
-                                if(det.stemswocoords == 0)
+                                if(OD.stemswocoords == 0)
                                 {
                                     // Grid cell side in RT90 units. Stems are grouped into 15 × 15
                                     // cells measured from the object's minimum corner.
@@ -673,15 +673,15 @@ namespace BRINEZA
                                     i = 0;
                                     foreach (StemClass stemclass in stemclasslist)
                                     {
-                                        if (stemclass.ObjectKey == det.ObjectKey)
+                                        if (stemclass.ObjectKey == OD.ObjectKey)
                                         {
                                             // Every stem first gets the default. The area loop
                                             // below overrides it only where enough heights exist.
-                                            stemclass.SiteIndex = det.DefaultSI;
-                                            stemclass.SIPine = det.SIPine;
+                                            stemclass.SiteIndex = OD.DefaultSI;
+                                            stemclass.SIPine = OD.SIPine;
                                             // Example: an RT90X 47 above the minimum falls in
                                             // column 3, because 47 / 15 = 3.13 is truncated.
-                                            Point thispoint = new Point((int)((stemclass.RT90X - det.RT90Xmin) / dim), (int)((stemclass.RT90Y - det.RT90Ymin) / dim));
+                                            Point thispoint = new Point((int)((stemclass.RT90X - OD.RT90Xmin) / dim), (int)((stemclass.RT90Y - OD.RT90Ymin) / dim));
                                             IList<int> listindex;
                                             if (!XYmatrise.TryGetValue(thispoint, out listindex))
                                             {
@@ -702,25 +702,25 @@ namespace BRINEZA
                                     WholeRegion.y0 = 0;
                                     // The region extent is in grid cells and uses the same
                                     // division as the stem points, so every point lies inside it.
-                                    WholeRegion.x1 = (int)((det.RT90Xmax - det.RT90Xmin) / dim);
-                                    WholeRegion.y1 = (int)((det.RT90Ymax - det.RT90Ymin) / dim);
+                                    WholeRegion.x1 = (int)((OD.RT90Xmax - OD.RT90Xmin) / dim);
+                                    WholeRegion.y1 = (int)((OD.RT90Ymax - OD.RT90Ymin) / dim);
 
-                                    SIAreas = det.GetSIAreas(XYmatrise, WholeRegion, 100, 0);
+                                    SIAreas = OD.GetSIAreas(XYmatrise, WholeRegion, 100, 0);
 
-                                    List<int> pinevolume = new List<int>();
-                                    List<int> sprucevolume = new List<int>();
+                                    List<int> pineheights = new List<int>();
+                                    List<int> spruceheights = new List<int>();
                                     double sumpinevolume = 0;
                                     double sumsprucevolume = 0;
-                                    int MaxStemValue = 0;
-                                    bool MaxIsPine = true;
+                                    int EstimatedSI = 0;
+                                    bool EstimatedSIPine = true;
 
                                     foreach (IntRectangle SIArea in SIAreas)
                                     {
                                         List<int> Indexcand = new List<int>();
                                         sumpinevolume = 0;
                                         sumsprucevolume = 0;
-                                        pinevolume.Clear();
-                                        sprucevolume.Clear();
+                                        pineheights.Clear();
+                                        spruceheights.Clear();
 
                                         // Every stem whose cell lies inside the rectangle (bounds
                                         // inclusive) is a candidate for this area's site index.
@@ -737,7 +737,7 @@ namespace BRINEZA
                                                         // still receive the area's site index.
                                                         if (stemclasslist[stemindex].Height > 0) //height=0 if <LogDiameter logDiameterPosition="To Root Collar" referenceType="Top ob"> missing
                                                         {
-                                                            pinevolume.Add((int)(Math.Round(stemclasslist[stemindex].Height)));
+                                                            pineheights.Add((int)(Math.Round(stemclasslist[stemindex].Height)));
                                                             sumpinevolume += stemclasslist[stemindex].VolumeOBLastCut;
                                                         }
                                                     }
@@ -745,43 +745,43 @@ namespace BRINEZA
                                                     {
                                                         if (stemclasslist[stemindex].Height > 0) //height=0 if <LogDiameter logDiameterPosition="To Root Collar" referenceType="Top ob"> missing
                                                         {
-                                                            sprucevolume.Add((int)(Math.Round(stemclasslist[stemindex].Height)));
+                                                            spruceheights.Add((int)(Math.Round(stemclasslist[stemindex].Height)));
                                                             sumsprucevolume += stemclasslist[stemindex].VolumeOBLastCut;
                                                         }
                                                     }
                                                 }
                                             }
 
-                                        MaxStemValue = 0; 
+                                        EstimatedSI = 0; 
                                         // The species with the larger over-bark volume decides the
                                         // site index. More than 30 heights are required, so a
                                         // small sample falls through and keeps the default.
-                                        if (sumpinevolume >= sumsprucevolume & sumpinevolume > 0 & pinevolume.Count > 30)
+                                        if (sumpinevolume >= sumsprucevolume & sumpinevolume > 0 & pineheights.Count > 30)
                                         {
-                                            pinevolume.Sort();
+                                            pineheights.Sort();
                                             // Takes the 90th percentile height. Example: 40 sorted
                                             // heights give round(36) - 1 = 35, the 36th smallest.
                                             // Dividing by 100 turns the height from cm into whole
                                             // metres, so 2460 becomes 25.
-                                            MaxStemValue = pinevolume[(int)Math.Round(pinevolume.Count * 0.9) - 1];
-                                            MaxStemValue = (int)Math.Round((double)MaxStemValue / 100);
-                                            MaxIsPine = true;
+                                            EstimatedSI = pineheights[(int)Math.Round(pineheights.Count * 0.9) - 1];
+                                            EstimatedSI = (int)Math.Round((double)EstimatedSI / 100);
+                                            EstimatedSIPine = true;
                                         }
-                                        else if (sprucevolume.Count > 30)
+                                        else if (spruceheights.Count > 30)
                                         {
-                                            sprucevolume.Sort();
-                                            MaxStemValue = sprucevolume[((int)Math.Round(sprucevolume.Count * 0.9)) - 1];
-                                            MaxStemValue = (int)Math.Round((double)MaxStemValue / 100);
-                                            MaxIsPine = false;
+                                            spruceheights.Sort();
+                                            EstimatedSI = spruceheights[((int)Math.Round(spruceheights.Count * 0.9)) - 1];
+                                            EstimatedSI = (int)Math.Round((double)EstimatedSI / 100);
+                                            EstimatedSIPine = false;
                                         }
                                         // Zero means neither species had enough heights, and the
                                         // candidates keep the default assigned earlier.
-                                        if (MaxStemValue > 0)
+                                        if (EstimatedSI > 0)
                                         {
                                             foreach (int stemindex in Indexcand)
                                             {
-                                                stemclasslist[stemindex].SiteIndex = MaxStemValue;
-                                                stemclasslist[stemindex].SIPine = MaxIsPine;
+                                                stemclasslist[stemindex].SiteIndex = EstimatedSI;
+                                                stemclasslist[stemindex].SIPine = EstimatedSIPine;
                                             }
                                         }
 
@@ -789,12 +789,12 @@ namespace BRINEZA
                                 }
                                 else
                                 {
-                                    List<int> pinevolume = new List<int>();
-                                    List<int> sprucevolume = new List<int>();
+                                    List<int> pineheights = new List<int>();
+                                    List<int> spruceheights = new List<int>();
                                     double sumpinevolume = 0;
                                     double sumsprucevolume = 0;
-                                    int MaxStemValue = 0;
-                                    bool MaxIsPine = true;
+                                    int EstimatedSI = 0;
+                                    bool EstimatedSIPine = true;
                                     int stemlistlength = stemclasslist.Count;
                                     // Stems without full coordinates are grouped in document order
                                     // in blocks of 100. The step k = i works because the inner
@@ -808,51 +808,51 @@ namespace BRINEZA
                                             upperlimit = stemlistlength;
                                         sumpinevolume = 0;
                                         sumsprucevolume = 0;
-                                        pinevolume.Clear();
-                                        sprucevolume.Clear();
+                                        pineheights.Clear();
+                                        spruceheights.Clear();
                                         for (i = k; i < upperlimit; i++)
                                         {
-                                            if (stemclasslist[i].ObjectKey == det.ObjectKey)
+                                            if (stemclasslist[i].ObjectKey == OD.ObjectKey)
                                             {
-                                                stemclasslist[i].SiteIndex = det.DefaultSI;
-                                                stemclasslist[i].SIPine = det.SIPine;
+                                                stemclasslist[i].SiteIndex = OD.DefaultSI;
+                                                stemclasslist[i].SIPine = OD.SIPine;
                                                 if (stemclasslist[i].Species == 1)
                                                 {
-                                                    pinevolume.Add((int)(Math.Round(stemclasslist[i].Height)));
+                                                    pineheights.Add((int)(Math.Round(stemclasslist[i].Height)));
                                                     sumpinevolume += stemclasslist[i].VolumeOBLastCut;
                                                 }
                                                 else if (stemclasslist[i].Species == 2)
                                                 {
-                                                    sprucevolume.Add((int)(Math.Round(stemclasslist[i].Height)));
+                                                    spruceheights.Add((int)(Math.Round(stemclasslist[i].Height)));
                                                     sumsprucevolume += stemclasslist[i].VolumeOBLastCut;
                                                 }
                                             }
                                         }
-                                        MaxStemValue = 0;
+                                        EstimatedSI = 0;
                                         // Same rule as the spatial branch: dominant species by
                                         // volume, more than 30 heights, 90th percentile height in
                                         // cm divided by 100.
-                                        if (sumpinevolume >= sumsprucevolume & sumpinevolume > 0 & pinevolume.Count > 30)
+                                        if (sumpinevolume >= sumsprucevolume & sumpinevolume > 0 & pineheights.Count > 30)
                                         {
-                                            pinevolume.Sort();
-                                            MaxStemValue = pinevolume[(int)Math.Round(pinevolume.Count * 0.9) - 1];
-                                            MaxStemValue = (int)Math.Round((double)MaxStemValue / 100);
-                                            MaxIsPine = true;
+                                            pineheights.Sort();
+                                            EstimatedSI = pineheights[(int)Math.Round(pineheights.Count * 0.9) - 1];
+                                            EstimatedSI = (int)Math.Round((double)EstimatedSI / 100);
+                                            EstimatedSIPine = true;
                                         }
-                                        else if(sprucevolume.Count > 30)
+                                        else if(spruceheights.Count > 30)
                                         {
-                                            sprucevolume.Sort();
-                                            MaxStemValue = sprucevolume[((int)Math.Round(sprucevolume.Count * 0.9)) - 1];
-                                            MaxStemValue = (int)Math.Round((double)MaxStemValue / 100);
-                                            MaxIsPine = false; 
+                                            spruceheights.Sort();
+                                            EstimatedSI = spruceheights[((int)Math.Round(spruceheights.Count * 0.9)) - 1];
+                                            EstimatedSI = (int)Math.Round((double)EstimatedSI / 100);
+                                            EstimatedSIPine = false; 
                                         }
-                                        if (MaxStemValue > 0)
+                                        if (EstimatedSI > 0)
                                         {
                                             for (i = k; i < upperlimit; i++)
-                                                if (stemclasslist[i].ObjectKey == det.ObjectKey)
+                                                if (stemclasslist[i].ObjectKey == OD.ObjectKey)
                                                 {
-                                                    stemclasslist[i].SiteIndex = MaxStemValue;
-                                                    stemclasslist[i].SIPine = MaxIsPine;
+                                                    stemclasslist[i].SiteIndex = EstimatedSI;
+                                                    stemclasslist[i].SIPine = EstimatedSIPine;
                                                 }
                                         }
 
@@ -867,10 +867,10 @@ namespace BRINEZA
                                 {
                                     // With a fixed site index no estimation is done. Every stem of
                                     // this object gets the configured value and species.
-                                    if (sc.ObjectKey == det.ObjectKey)
+                                    if (sc.ObjectKey == OD.ObjectKey)
                                     {
-                                        sc.SiteIndex = det.DefaultSI;
-                                        sc.SIPine = det.SIPine;
+                                        sc.SiteIndex = OD.DefaultSI;
+                                        sc.SIPine = OD.SIPine;
                                     }
                                 }                                
                             }
@@ -881,12 +881,12 @@ namespace BRINEZA
 
                     //Presenting results
                     i = 0;
-                    // i counts Stem elements here. It is saved in tempint while i is reused to
-                    // find the stem's definition, then put back and incremented. tempint is
+                    // i counts Stem elements here. It is saved in stemindex while i is reused to
+                    // find the stem's definition, then put back and incremented. stemindex is
                     // therefore always this stem's index in stemclasslist.
                     foreach (XElement Stem in Machine.Elements(ns + "Stem"))
                     {
-                        int tempint = i;
+                        int stemindex = i;
                         i = 0;
                         foreach (var OD in ObjectDefinition)
                         {
@@ -900,7 +900,7 @@ namespace BRINEZA
                         {
                             // A false result means the Extension element could not be placed in
                             // the stem. The run is aborted and the StemNumber is reported.
-                            if (!ObjectDefinition[i].PrepareResults(ref stemclasslist, (tempint), Stem))
+                            if (!ObjectDefinition[i].PrepareResults(ref stemclasslist, stemindex, Stem))
                             {
                                 // The namespace is taken from the failing stem itself for the
                                 // error lookup.
@@ -909,7 +909,7 @@ namespace BRINEZA
                                 throw new XmlException(processmessage);
                             }
                         }
-                        i = tempint;
+                        i = stemindex;
                         i++;
                     }
                 }
