@@ -3468,77 +3468,77 @@ namespace BRINEZA
             /// </summary>
             private string GetRequestedResult(BiomassClass biomass, SpeciesGroupClass speciesgroup, StemClass stemclass, ResultRequest rr, XElement stem)
             {
-                double temp2 = 1.0; //Factor for element of stem that is not harvested.
-                double temp3 = 0;
+                double residuefactor = 1.0; //Factor for element of stem that is not harvested.
+                double result = 0;
 
                 if (rr.rrtype == "StemBiomass")
                 {
                     //Calculate from HarvestingPrognose values in settings and MC values
                     if (rr.stemsubset == ResultRequest.StemSubset.Haulable | rr.stemsubset == ResultRequest.StemSubset.Haulable_BioEnergyAdapted)
-                        temp2 = speciesgroup.HarvestingPrognose;
+                        residuefactor = speciesgroup.HarvestingPrognose;
 
                     if (rr.quantity == "Dry weight")
                     {
-                        if (rr.needles == true) temp3 += biomass.DMNeedles * temp2;
-                        if (rr.branches == true) temp3 += biomass.DMBranches * temp2;
-                        if (rr.topabove50 == true) temp3 += biomass.DMTopAbove50 * temp2;
-                        if (rr.stemresiduebelow50 == true) temp3 += biomass.DMStemResidueBelow50 * temp2;
-                        if (rr.includedproducts == true) temp3 += biomass.DMIncludedProducts;
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.needles == true) result += biomass.DMNeedles * residuefactor;
+                        if (rr.branches == true) result += biomass.DMBranches * residuefactor;
+                        if (rr.topabove50 == true) result += biomass.DMTopAbove50 * residuefactor;
+                        if (rr.stemresiduebelow50 == true) result += biomass.DMStemResidueBelow50 * residuefactor;
+                        if (rr.includedproducts == true) result += biomass.DMIncludedProducts;
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Fresh weight")
                     {
                         // Fresh weight = dry / (1 − MC/100). Example: 100 kg dry at 50 % gives 200
                         // kg fresh.
-                        if (rr.needles == true) temp3 += (biomass.DMNeedles * temp2) / (1 - (speciesgroup.MCNeedle / 100));
-                        if (rr.branches == true) temp3 += (biomass.DMBranches * temp2) / (1 - (speciesgroup.MCBranch / 100));
-                        if (rr.topabove50 == true) temp3 += (biomass.DMTopAbove50 * temp2) / (1 - (speciesgroup.MCTopStem / 100));
-                        if (rr.stemresiduebelow50 == true) temp3 += (biomass.DMStemResidueBelow50 * temp2) / (1 - (speciesgroup.MCStem / 100));
-                        if (rr.includedproducts == true) temp3 += biomass.DMIncludedProducts / (1 - (speciesgroup.MCStem / 100));
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.needles == true) result += (biomass.DMNeedles * residuefactor) / (1 - (speciesgroup.MCNeedle / 100));
+                        if (rr.branches == true) result += (biomass.DMBranches * residuefactor) / (1 - (speciesgroup.MCBranch / 100));
+                        if (rr.topabove50 == true) result += (biomass.DMTopAbove50 * residuefactor) / (1 - (speciesgroup.MCTopStem / 100));
+                        if (rr.stemresiduebelow50 == true) result += (biomass.DMStemResidueBelow50 * residuefactor) / (1 - (speciesgroup.MCStem / 100));
+                        if (rr.includedproducts == true) result += biomass.DMIncludedProducts / (1 - (speciesgroup.MCStem / 100));
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Energy dry")
                     {
                         // MJ/kg divided by 3.6 gives kWh. Example: 100 kg dry × 19.2 / 3.6 =
                         // 533.333 kWh.
-                        if (rr.needles == true) temp3 += biomass.DMNeedles * temp2 * speciesgroup.HVNeedle / 3.6;
-                        if (rr.branches == true) temp3 += biomass.DMBranches * temp2 * speciesgroup.HVBranch / 3.6;
-                        if (rr.topabove50 == true) temp3 += biomass.DMTopAbove50 * temp2 * speciesgroup.HVTopStem / 3.6;
-                        if (rr.stemresiduebelow50 == true) temp3 += biomass.DMStemResidueBelow50 * temp2 * speciesgroup.HVStem / 3.6;
-                        if (rr.includedproducts == true) temp3 += biomass.DMIncludedProducts * speciesgroup.HVStem / 3.6;
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.needles == true) result += biomass.DMNeedles * residuefactor * speciesgroup.HVNeedle / 3.6;
+                        if (rr.branches == true) result += biomass.DMBranches * residuefactor * speciesgroup.HVBranch / 3.6;
+                        if (rr.topabove50 == true) result += biomass.DMTopAbove50 * residuefactor * speciesgroup.HVTopStem / 3.6;
+                        if (rr.stemresiduebelow50 == true) result += biomass.DMStemResidueBelow50 * residuefactor * speciesgroup.HVStem / 3.6;
+                        if (rr.includedproducts == true) result += biomass.DMIncludedProducts * speciesgroup.HVStem / 3.6;
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Energy fresh")
                     {
                         // Energy per dry kg is reduced by 2.45 × water per dry kg for evaporation.
                         // Example: at MC 50 the water ratio is 1, so 19.2 becomes 16.75 per dry
                         // kg.
-                        if (rr.needles == true) temp3 += biomass.DMNeedles * temp2 * (speciesgroup.HVNeedle - (2.45 * speciesgroup.MCNeedle / (100 - speciesgroup.MCNeedle))) / 3.6;
-                        if (rr.branches == true) temp3 += biomass.DMBranches * temp2 * (speciesgroup.HVBranch - (2.45 * speciesgroup.MCBranch / (100 - speciesgroup.MCBranch))) / 3.6;
-                        if (rr.topabove50 == true) temp3 += biomass.DMTopAbove50 * temp2 * (speciesgroup.HVTopStem - (2.45 * speciesgroup.MCTopStem / (100 - speciesgroup.MCTopStem))) / 3.6;
-                        if (rr.stemresiduebelow50 == true) temp3 += biomass.DMStemResidueBelow50 * temp2 * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
-                        if (rr.includedproducts == true) temp3 += biomass.DMIncludedProducts * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.needles == true) result += biomass.DMNeedles * residuefactor * (speciesgroup.HVNeedle - (2.45 * speciesgroup.MCNeedle / (100 - speciesgroup.MCNeedle))) / 3.6;
+                        if (rr.branches == true) result += biomass.DMBranches * residuefactor * (speciesgroup.HVBranch - (2.45 * speciesgroup.MCBranch / (100 - speciesgroup.MCBranch))) / 3.6;
+                        if (rr.topabove50 == true) result += biomass.DMTopAbove50 * residuefactor * (speciesgroup.HVTopStem - (2.45 * speciesgroup.MCTopStem / (100 - speciesgroup.MCTopStem))) / 3.6;
+                        if (rr.stemresiduebelow50 == true) result += biomass.DMStemResidueBelow50 * residuefactor * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
+                        if (rr.includedproducts == true) result += biomass.DMIncludedProducts * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Solid volume")
                     {
                         // Dry mass divided by dry density gives solid volume. Example: 390 kg at
                         // DD 390 gives 1 m3.
-                        if (rr.needles == true) temp3 += (biomass.DMNeedles * temp2) / (speciesgroup.DDNeedle);
-                        if (rr.branches == true) temp3 += (biomass.DMBranches * temp2) / (speciesgroup.DDBranch);
-                        if (rr.topabove50 == true) temp3 += (biomass.DMTopAbove50 * temp2) / (speciesgroup.DDTopStem);
-                        if (rr.stemresiduebelow50 == true) temp3 += (biomass.DMStemResidueBelow50 * temp2) / (speciesgroup.DDStem);
-                        if (rr.includedproducts == true) temp3 += (biomass.DMIncludedProducts) / (speciesgroup.DDStem); //included products actually always has 100%  DD
-                        temp3 = Math.Round(temp3, 5);
+                        if (rr.needles == true) result += (biomass.DMNeedles * residuefactor) / (speciesgroup.DDNeedle);
+                        if (rr.branches == true) result += (biomass.DMBranches * residuefactor) / (speciesgroup.DDBranch);
+                        if (rr.topabove50 == true) result += (biomass.DMTopAbove50 * residuefactor) / (speciesgroup.DDTopStem);
+                        if (rr.stemresiduebelow50 == true) result += (biomass.DMStemResidueBelow50 * residuefactor) / (speciesgroup.DDStem);
+                        if (rr.includedproducts == true) result += (biomass.DMIncludedProducts) / (speciesgroup.DDStem); //included products actually always has 100%  DD
+                        result = Math.Round(result, 5);
                     }
                     else if (rr.quantity == "Chip volume")
                     {
-                        if (rr.needles == true) temp3 += ((biomass.DMNeedles * temp2) / (speciesgroup.DDNeedle)) / speciesgroup.ChipSVF;
-                        if (rr.branches == true) temp3 += ((biomass.DMBranches * temp2) / (speciesgroup.DDBranch)) / speciesgroup.ChipSVF;
-                        if (rr.topabove50 == true) temp3 += ((biomass.DMTopAbove50 * temp2) / (speciesgroup.DDTopStem)) / speciesgroup.ChipSVF;
-                        if (rr.stemresiduebelow50 == true) temp3 += ((biomass.DMStemResidueBelow50 * temp2) / (speciesgroup.DDStem)) / speciesgroup.ChipSVF;
-                        if (rr.includedproducts == true) temp3 += ((biomass.DMIncludedProducts) / (speciesgroup.DDStem)) / speciesgroup.ChipSVF; //included products actually always has 100%  DD
-                        temp3 = Math.Round(temp3, 5);
+                        if (rr.needles == true) result += ((biomass.DMNeedles * residuefactor) / (speciesgroup.DDNeedle)) / speciesgroup.ChipSVF;
+                        if (rr.branches == true) result += ((biomass.DMBranches * residuefactor) / (speciesgroup.DDBranch)) / speciesgroup.ChipSVF;
+                        if (rr.topabove50 == true) result += ((biomass.DMTopAbove50 * residuefactor) / (speciesgroup.DDTopStem)) / speciesgroup.ChipSVF;
+                        if (rr.stemresiduebelow50 == true) result += ((biomass.DMStemResidueBelow50 * residuefactor) / (speciesgroup.DDStem)) / speciesgroup.ChipSVF;
+                        if (rr.includedproducts == true) result += ((biomass.DMIncludedProducts) / (speciesgroup.DDStem)) / speciesgroup.ChipSVF; //included products actually always has 100%  DD
+                        result = Math.Round(result, 5);
                     }
                     else if (rr.quantity == "Moisture content")
                     {
@@ -3547,23 +3547,23 @@ namespace BRINEZA
                         double massfreshweight = 0;
                         if (rr.needles == true)
                         {
-                            massfreshweight += biomass.DMNeedles * temp2; //the amount of this fraction drymatter
-                            mcfreshweight += ((biomass.DMNeedles * temp2) * (speciesgroup.MCNeedle / (100 - speciesgroup.MCNeedle)));
+                            massfreshweight += biomass.DMNeedles * residuefactor; //the amount of this fraction drymatter
+                            mcfreshweight += ((biomass.DMNeedles * residuefactor) * (speciesgroup.MCNeedle / (100 - speciesgroup.MCNeedle)));
                         }
                         if (rr.branches == true)
                         {
-                            massfreshweight += biomass.DMBranches * temp2; //the amount of this fraction drymatter
-                            mcfreshweight += ((biomass.DMBranches * temp2) * (speciesgroup.MCBranch / (100 - speciesgroup.MCBranch)));
+                            massfreshweight += biomass.DMBranches * residuefactor; //the amount of this fraction drymatter
+                            mcfreshweight += ((biomass.DMBranches * residuefactor) * (speciesgroup.MCBranch / (100 - speciesgroup.MCBranch)));
                         }
                         if (rr.topabove50 == true)
                         {
-                            massfreshweight += biomass.DMTopAbove50 * temp2; //the amount of this fraction drymatter
-                            mcfreshweight += ((biomass.DMTopAbove50 * temp2) * (speciesgroup.MCTopStem / (100 - speciesgroup.MCTopStem)));
+                            massfreshweight += biomass.DMTopAbove50 * residuefactor; //the amount of this fraction drymatter
+                            mcfreshweight += ((biomass.DMTopAbove50 * residuefactor) * (speciesgroup.MCTopStem / (100 - speciesgroup.MCTopStem)));
                         }
                         if (rr.stemresiduebelow50 == true)
                         {
-                            massfreshweight += biomass.DMStemResidueBelow50 * temp2; //the amount of this fraction drymatter
-                            mcfreshweight += ((biomass.DMStemResidueBelow50 * temp2) * (speciesgroup.MCStem / (100 - speciesgroup.MCStem)));
+                            massfreshweight += biomass.DMStemResidueBelow50 * residuefactor; //the amount of this fraction drymatter
+                            mcfreshweight += ((biomass.DMStemResidueBelow50 * residuefactor) * (speciesgroup.MCStem / (100 - speciesgroup.MCStem)));
                         }
                         if (rr.includedproducts == true)
                         {
@@ -3573,54 +3573,54 @@ namespace BRINEZA
                         // With no selected dry mass, 0 is returned instead of dividing by zero.
                         if (massfreshweight > 0)
                         {
-                            temp3 = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
+                            result = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
                         }
                         else
                         {
-                            temp3 = 0;
+                            result = 0;
                         }
 
-                        temp3 = Math.Round(temp3, 1);
+                        result = Math.Round(result, 1);
                     }
-                    return temp3.ToString();
+                    return result.ToString();
                 }
                 else if (rr.rrtype == "StumpBiomass")
                 {
                     if (rr.quantity == "Dry weight")
                     {
-                        if (rr.stumpcore == true) temp3 += biomass.DMStumpCore;
-                        if (rr.roots == true) temp3 += biomass.DMRoots;
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.stumpcore == true) result += biomass.DMStumpCore;
+                        if (rr.roots == true) result += biomass.DMRoots;
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Fresh weight")
                     {
-                        if (rr.stumpcore == true) temp3 += biomass.DMStumpCore / (1 - (speciesgroup.MCStump / 100));
-                        if (rr.roots == true) temp3 += biomass.DMRoots / (1 - (speciesgroup.MCRoot / 100));
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.stumpcore == true) result += biomass.DMStumpCore / (1 - (speciesgroup.MCStump / 100));
+                        if (rr.roots == true) result += biomass.DMRoots / (1 - (speciesgroup.MCRoot / 100));
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Energy dry")
                     {
-                        if (rr.stumpcore == true) temp3 += biomass.DMStumpCore * speciesgroup.HVStump / 3.6;
-                        if (rr.roots == true) temp3 += biomass.DMRoots * speciesgroup.HVRoot / 3.6;
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.stumpcore == true) result += biomass.DMStumpCore * speciesgroup.HVStump / 3.6;
+                        if (rr.roots == true) result += biomass.DMRoots * speciesgroup.HVRoot / 3.6;
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Energy fresh")
                     {
-                        if (rr.stumpcore == true) temp3 += biomass.DMStumpCore * (speciesgroup.HVStump - (2.45 * speciesgroup.MCStump / (100 - speciesgroup.MCStump))) / 3.6;
-                        if (rr.roots == true) temp3 += biomass.DMRoots * (speciesgroup.HVRoot - (2.45 * speciesgroup.MCRoot / (100 - speciesgroup.MCRoot))) / 3.6;
-                        temp3 = Math.Round(temp3, 3);
+                        if (rr.stumpcore == true) result += biomass.DMStumpCore * (speciesgroup.HVStump - (2.45 * speciesgroup.MCStump / (100 - speciesgroup.MCStump))) / 3.6;
+                        if (rr.roots == true) result += biomass.DMRoots * (speciesgroup.HVRoot - (2.45 * speciesgroup.MCRoot / (100 - speciesgroup.MCRoot))) / 3.6;
+                        result = Math.Round(result, 3);
                     }
                     else if (rr.quantity == "Solid volume")
                     {
-                        if (rr.stumpcore == true) temp3 += (biomass.DMStumpCore) / (speciesgroup.DDStump);
-                        if (rr.roots == true) temp3 += (biomass.DMRoots) / (speciesgroup.DDRoot);
-                        temp3 = Math.Round(temp3, 5);
+                        if (rr.stumpcore == true) result += (biomass.DMStumpCore) / (speciesgroup.DDStump);
+                        if (rr.roots == true) result += (biomass.DMRoots) / (speciesgroup.DDRoot);
+                        result = Math.Round(result, 5);
                     }
                     else if (rr.quantity == "Chip volume")
                     {
-                        if (rr.stumpcore == true) temp3 += ((biomass.DMStumpCore) / (speciesgroup.DDStump)) / speciesgroup.ChipSVF;
-                        if (rr.roots == true) temp3 += ((biomass.DMRoots) / (speciesgroup.DDRoot)) / speciesgroup.ChipSVF;
-                        temp3 = Math.Round(temp3, 5);
+                        if (rr.stumpcore == true) result += ((biomass.DMStumpCore) / (speciesgroup.DDStump)) / speciesgroup.ChipSVF;
+                        if (rr.roots == true) result += ((biomass.DMRoots) / (speciesgroup.DDRoot)) / speciesgroup.ChipSVF;
+                        result = Math.Round(result, 5);
                     }
                     else if (rr.quantity == "Moisture content")
                     {
@@ -3640,16 +3640,16 @@ namespace BRINEZA
                         }
                         if (massfreshweight > 0)
                         {
-                            temp3 = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
+                            result = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
                         }
                         else
                         {
-                            temp3 = 0;
+                            result = 0;
                         }
 
-                        temp3 = Math.Round(temp3, 1);
+                        result = Math.Round(result, 1);
                     }
-                    return temp3.ToString();
+                    return result.ToString();
                 }
                 else if (rr.rrtype == "StemInfo")
                 {
@@ -3676,39 +3676,39 @@ namespace BRINEZA
                     {
                         if (rr.quantity == "Dry weight")
                         {
-                            temp3 += biomass.DMTopAbove50;
-                            temp3 += biomass.DMStemResidueBelow50;
-                            temp3 = Math.Round(temp3, 3);
+                            result += biomass.DMTopAbove50;
+                            result += biomass.DMStemResidueBelow50;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Fresh weight")
                         {
-                            temp3 += biomass.DMTopAbove50 / (1 - (speciesgroup.MCTopStem / 100));
-                            temp3 += biomass.DMStemResidueBelow50 / (1 - (speciesgroup.MCStem / 100));
-                            temp3 = Math.Round(temp3, 3);
+                            result += biomass.DMTopAbove50 / (1 - (speciesgroup.MCTopStem / 100));
+                            result += biomass.DMStemResidueBelow50 / (1 - (speciesgroup.MCStem / 100));
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Energy dry")
                         {
-                            temp3 += biomass.DMTopAbove50 * speciesgroup.HVTopStem / 3.6;
-                            temp3 += biomass.DMStemResidueBelow50 * speciesgroup.HVStem / 3.6;
-                            temp3 = Math.Round(temp3, 3);
+                            result += biomass.DMTopAbove50 * speciesgroup.HVTopStem / 3.6;
+                            result += biomass.DMStemResidueBelow50 * speciesgroup.HVStem / 3.6;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Energy fresh")
                         {
-                            temp3 += biomass.DMTopAbove50 * (speciesgroup.HVTopStem - (2.45 * speciesgroup.MCTopStem / (100 - speciesgroup.MCTopStem))) / 3.6;
-                            temp3 += biomass.DMStemResidueBelow50 * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
-                            temp3 = Math.Round(temp3, 3);
+                            result += biomass.DMTopAbove50 * (speciesgroup.HVTopStem - (2.45 * speciesgroup.MCTopStem / (100 - speciesgroup.MCTopStem))) / 3.6;
+                            result += biomass.DMStemResidueBelow50 * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Solid volume on bark")
                         {
-                            temp3 += (biomass.DMTopAbove50 / speciesgroup.DDTopStem);
-                            temp3 += (biomass.DMStemResidueBelow50 / speciesgroup.DDStem);
-                            temp3 = Math.Round(temp3, 5);
+                            result += (biomass.DMTopAbove50 / speciesgroup.DDTopStem);
+                            result += (biomass.DMStemResidueBelow50 / speciesgroup.DDStem);
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Chip volume")
                         {
-                            temp3 += (biomass.DMTopAbove50 / speciesgroup.DDTopStem / speciesgroup.ChipSVF);
-                            temp3 += (biomass.DMStemResidueBelow50 / speciesgroup.DDStem / speciesgroup.ChipSVF);
-                            temp3 = Math.Round(temp3, 5);
+                            result += (biomass.DMTopAbove50 / speciesgroup.DDTopStem / speciesgroup.ChipSVF);
+                            result += (biomass.DMStemResidueBelow50 / speciesgroup.DDStem / speciesgroup.ChipSVF);
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Moisture content")
                         {
@@ -3725,16 +3725,16 @@ namespace BRINEZA
 
                             if (massfreshweight > 0)
                             {
-                                temp3 = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
+                                result = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
                             }
                             else
                             {
-                                temp3 = 0;
+                                result = 0;
                             }
 
-                            temp3 = Math.Round(temp3, 1);
+                            result = Math.Round(result, 1);
                         }
-                        return temp3.ToString();
+                        return result.ToString();
                     }
                     else if (rr.title == "EstimatedStem")
                     {
@@ -3745,38 +3745,38 @@ namespace BRINEZA
                         double vdens = Vob * speciesgroup.DDStem;
                         if (rr.quantity == "Dry weight")
                         {
-                            temp3 = vdens;
-                            temp3 = Math.Round(temp3, 3);
+                            result = vdens;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Fresh weight")
                         {
-                            temp3 += vdens / (1 - (speciesgroup.MCStem / 100));
-                            temp3 = Math.Round(temp3, 3);
+                            result += vdens / (1 - (speciesgroup.MCStem / 100));
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Energy dry")
                         {
-                            temp3 += vdens * speciesgroup.HVStem / 3.6;
-                            temp3 = Math.Round(temp3, 3);
+                            result += vdens * speciesgroup.HVStem / 3.6;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Energy fresh")
                         {
-                            temp3 += vdens * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
-                            temp3 = Math.Round(temp3, 3);
+                            result += vdens * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Solid volume on bark")
                         {
-                            temp3 += Vob;
-                            temp3 = Math.Round(temp3, 5);
+                            result += Vob;
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Solid volume under bark")
                         {
-                            if (speciesgroup.StemValuesListIndex >= 0 & stemclass.StemValuesIndex >= 0) temp3 += StemValuesList[speciesgroup.StemValuesListIndex].StemDefaultValues[stemclass.StemValuesIndex].VolumeUBLastCut;
-                            temp3 = Math.Round(temp3, 5);
+                            if (speciesgroup.StemValuesListIndex >= 0 & stemclass.StemValuesIndex >= 0) result += StemValuesList[speciesgroup.StemValuesListIndex].StemDefaultValues[stemclass.StemValuesIndex].VolumeUBLastCut;
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Chip volume")
                         {
-                            temp3 += (Vob / speciesgroup.ChipSVF);
-                            temp3 = Math.Round(temp3, 5);
+                            result += (Vob / speciesgroup.ChipSVF);
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Moisture content")
                         {
@@ -3790,16 +3790,16 @@ namespace BRINEZA
 
                             if (massfreshweight > 0)
                             {
-                                temp3 = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
+                                result = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
                             }
                             else
                             {
-                                temp3 = 0;
+                                result = 0;
                             }
 
-                            temp3 = Math.Round(temp3, 1);
+                            result = Math.Round(result, 1);
                         }
-                        return temp3.ToString();
+                        return result.ToString();
                     }
                     else if (rr.title == "ProcessedStem")
                     {
@@ -3808,38 +3808,38 @@ namespace BRINEZA
                         double vdens = Vob * speciesgroup.DDStem;
                         if (rr.quantity == "Dry weight")
                         {
-                            temp3 = vdens;
-                            temp3 = Math.Round(temp3, 3);
+                            result = vdens;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Fresh weight")
                         {
-                            temp3 += vdens / (1 - (speciesgroup.MCStem / 100));
-                            temp3 = Math.Round(temp3, 3);
+                            result += vdens / (1 - (speciesgroup.MCStem / 100));
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Energy dry")
                         {
-                            temp3 += vdens * speciesgroup.HVStem / 3.6;
-                            temp3 = Math.Round(temp3, 3);
+                            result += vdens * speciesgroup.HVStem / 3.6;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Energy fresh")
                         {
-                            temp3 += vdens * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
-                            temp3 = Math.Round(temp3, 3);
+                            result += vdens * (speciesgroup.HVStem - (2.45 * speciesgroup.MCStem / (100 - speciesgroup.MCStem))) / 3.6;
+                            result = Math.Round(result, 3);
                         }
                         else if (rr.quantity == "Solid volume on bark")
                         {
-                            temp3 += Vob;
-                            temp3 = Math.Round(temp3, 5);
+                            result += Vob;
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Solid volume under bark")
                         {
-                            temp3 += stemclass.VolumeUBLastCut;
-                            temp3 = Math.Round(temp3, 5);
+                            result += stemclass.VolumeUBLastCut;
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Chip volume")
                         {
-                            temp3 += (Vob / speciesgroup.ChipSVF);
-                            temp3 = Math.Round(temp3, 5);
+                            result += (Vob / speciesgroup.ChipSVF);
+                            result = Math.Round(result, 5);
                         }
                         else if (rr.quantity == "Moisture content")
                         {
@@ -3853,16 +3853,16 @@ namespace BRINEZA
 
                             if (massfreshweight > 0)
                             {
-                                temp3 = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
+                                result = (mcfreshweight / (mcfreshweight + massfreshweight)) * 100;
                             }
                             else
                             {
-                                temp3 = 0;
+                                result = 0;
                             }
 
-                            temp3 = Math.Round(temp3, 1);
+                            result = Math.Round(result, 1);
                         }
-                        return temp3.ToString();
+                        return result.ToString();
                     }
                     else if (rr.title == "Warnings")
                     {
