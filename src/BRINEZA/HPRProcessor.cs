@@ -2341,15 +2341,14 @@ namespace BRINEZA
                                         {
                                             if (BRINEZASpeciesGroup.Element(ns + "MoistureContent").Element(ns + "Average") != null)
                                             {
-                                                double tempdbl = 0;
-                                                tempdbl = double.Parse(BRINEZASpeciesGroup.Element(ns + "MoistureContent").Element(ns + "Average").Value);
+                                                double average = double.Parse(BRINEZASpeciesGroup.Element(ns + "MoistureContent").Element(ns + "Average").Value);
 
-                                                SGC.MCNeedle = tempdbl;
-                                                SGC.MCBranch = tempdbl;
-                                                SGC.MCTopStem = tempdbl;
-                                                SGC.MCStem = tempdbl;
-                                                SGC.MCStump = tempdbl;
-                                                SGC.MCRoot = tempdbl;
+                                                SGC.MCNeedle = average;
+                                                SGC.MCBranch = average;
+                                                SGC.MCTopStem = average;
+                                                SGC.MCStem = average;
+                                                SGC.MCStump = average;
+                                                SGC.MCRoot = average;
                                             }
                                             else if (BRINEZASpeciesGroup.Element(ns + "MoistureContent").Element(ns + "Detailed") != null)
                                             {
@@ -2371,14 +2370,14 @@ namespace BRINEZA
                                         {
                                             // Default moisture of 50 % fresh weight. Fresh weight
                                             // is then twice the dry weight.
-                                            double tempdbl = 50;
+                                            double defaultvalue = 50;
 
-                                            SGC.MCNeedle = tempdbl;
-                                            SGC.MCBranch = tempdbl;
-                                            SGC.MCTopStem = tempdbl;
-                                            SGC.MCStem = tempdbl;
-                                            SGC.MCStump = tempdbl;
-                                            SGC.MCRoot = tempdbl;
+                                            SGC.MCNeedle = defaultvalue;
+                                            SGC.MCBranch = defaultvalue;
+                                            SGC.MCTopStem = defaultvalue;
+                                            SGC.MCStem = defaultvalue;
+                                            SGC.MCStump = defaultvalue;
+                                            SGC.MCRoot = defaultvalue;
                                         }
 
                                         setdefault = false;
@@ -2386,15 +2385,14 @@ namespace BRINEZA
                                         {
                                             if (BRINEZASpeciesGroup.Element(ns + "DryRawDensity").Element(ns + "Average") != null)
                                             {
-                                                double tempdbl = 0;
-                                                tempdbl = double.Parse(BRINEZASpeciesGroup.Element(ns + "DryRawDensity").Element(ns + "Average").Value);
+                                                double average = double.Parse(BRINEZASpeciesGroup.Element(ns + "DryRawDensity").Element(ns + "Average").Value);
 
-                                                SGC.DDNeedle = tempdbl;
-                                                SGC.DDBranch = tempdbl;
-                                                SGC.DDTopStem = tempdbl;
-                                                SGC.DDStem = tempdbl;
-                                                SGC.DDStump = tempdbl;
-                                                SGC.DDRoot = tempdbl;
+                                                SGC.DDNeedle = average;
+                                                SGC.DDBranch = average;
+                                                SGC.DDTopStem = average;
+                                                SGC.DDStem = average;
+                                                SGC.DDStump = average;
+                                                SGC.DDRoot = average;
                                             }
                                             else if (BRINEZASpeciesGroup.Element(ns + "DryRawDensity").Element(ns + "Detailed") != null)
                                             {
@@ -2459,15 +2457,14 @@ namespace BRINEZA
                                         {
                                             if (BRINEZASpeciesGroup.Element(ns + "HeatValue").Element(ns + "Average") != null)
                                             {
-                                                double tempdbl = 0;
-                                                tempdbl = double.Parse(BRINEZASpeciesGroup.Element(ns + "HeatValue").Element(ns + "Average").Value);
+                                                double average = double.Parse(BRINEZASpeciesGroup.Element(ns + "HeatValue").Element(ns + "Average").Value);
 
-                                                SGC.HVNeedle = tempdbl;
-                                                SGC.HVBranch = tempdbl;
-                                                SGC.HVTopStem = tempdbl;
-                                                SGC.HVStem = tempdbl;
-                                                SGC.HVStump = tempdbl;
-                                                SGC.HVRoot = tempdbl;
+                                                SGC.HVNeedle = average;
+                                                SGC.HVBranch = average;
+                                                SGC.HVTopStem = average;
+                                                SGC.HVStem = average;
+                                                SGC.HVStump = average;
+                                                SGC.HVRoot = average;
                                             }
                                             else if (BRINEZASpeciesGroup.Element(ns + "HeatValue").Element(ns + "Detailed") != null)
                                             {
@@ -2489,14 +2486,14 @@ namespace BRINEZA
                                         {
                                             // Default heating value applied to every fraction. The
                                             // energy results divide it by 3.6 to get kWh.
-                                            double tempdbl = 19.2;
+                                            double defaultvalue = 19.2;
 
-                                            SGC.HVNeedle = tempdbl;
-                                            SGC.HVBranch = tempdbl;
-                                            SGC.HVTopStem = tempdbl;
-                                            SGC.HVStem = tempdbl;
-                                            SGC.HVStump = tempdbl;
-                                            SGC.HVRoot = tempdbl;
+                                            SGC.HVNeedle = defaultvalue;
+                                            SGC.HVBranch = defaultvalue;
+                                            SGC.HVTopStem = defaultvalue;
+                                            SGC.HVStem = defaultvalue;
+                                            SGC.HVStump = defaultvalue;
+                                            SGC.HVRoot = defaultvalue;
                                         }
 
 
@@ -3981,7 +3978,7 @@ namespace BRINEZA
             //metoder för varje regressionsfunktion
             private void Marklund1PineStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = MarklundT18(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4007,10 +4004,10 @@ namespace BRINEZA
                     // Share of the crown length below the cut. Example: HPW 1500, HCR 900 and
                     // Height 2100 give 600/1200 = 0.5, so half of branches and needles are kept. A
                     // cut below the crown gives 0.
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0) tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0) crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4033,7 +4030,7 @@ namespace BRINEZA
             }
             private void Marklund1SpruceStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = MarklundG16(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4054,10 +4051,10 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0) tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0) crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4076,7 +4073,7 @@ namespace BRINEZA
             }
             private void Marklund1BirchStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 // Birch has no needle function. DMNeedles stays 0, and the crown scaling below
                 // leaves it at 0.
                 biomass.DMBranches = MarklundB12(stemclass, NKO) * factor + MarklundB16(stemclass) * factor;
@@ -4095,11 +4092,11 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0)
-                        tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0)
+                        crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4109,7 +4106,7 @@ namespace BRINEZA
             }
             private void Marklund2PineStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = MarklundT19(stemclass, NKO) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4131,10 +4128,10 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0) tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0) crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4155,7 +4152,7 @@ namespace BRINEZA
             }
             private void Marklund2SpruceStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = MarklundG17(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4176,10 +4173,10 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0) tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0) crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4190,7 +4187,7 @@ namespace BRINEZA
 
             private void Elfving2017ContortaStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = ElfvingContortaNeedles(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4211,10 +4208,10 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0) tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0) crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4234,7 +4231,7 @@ namespace BRINEZA
             }
             private void Marklund2BirchStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMBranches = MarklundB13(stemclass, NKO) * factor + MarklundB17(stemclass, NKO, meanRT90H / 1000) * factor;
                 if (biomass.DMBranches < 0)
                     biomass.DMBranches = 0;
@@ -4251,11 +4248,11 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0)
-                        tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0)
+                        crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4265,7 +4262,7 @@ namespace BRINEZA
             }
             private void Repola1PineStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = Repola1PineNeedles(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4286,11 +4283,11 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0)
-                        tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0)
+                        crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4309,7 +4306,7 @@ namespace BRINEZA
             }
             private void Repola1SpruceStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = Repola1SpruceNeedles(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4330,10 +4327,10 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0) tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0) crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4352,7 +4349,7 @@ namespace BRINEZA
             }
             private void Repola1BirchStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 // No needle mass for birch. The value is set to 0 explicitly.
                 biomass.DMNeedles = 0;
                 if (biomass.DMNeedles < 0)
@@ -4374,11 +4371,11 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0)
-                        tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0)
+                        crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4398,7 +4395,7 @@ namespace BRINEZA
 
             private void Repola2BirchStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = 0;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4419,11 +4416,11 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0)
-                        tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0)
+                        crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4443,7 +4440,7 @@ namespace BRINEZA
 
             private void Repola2PineStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = Repola2009Eq7PineNeedles(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4464,11 +4461,11 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0)
-                        tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0)
+                        crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
@@ -4489,7 +4486,7 @@ namespace BRINEZA
 
             private void Repola2SpruceStem(StemClass stemclass, SpeciesGroupClass speciesgroup, BiomassClass biomass, double factor)
             {
-                double tempdbl = 1;
+                double crownshare = 1;
                 biomass.DMNeedles = Repola2009Eq15SpruceNeedles(stemclass) * factor;
                 if (biomass.DMNeedles < 0)
                     biomass.DMNeedles = 0;
@@ -4510,10 +4507,10 @@ namespace BRINEZA
                 {
                     biomass.DMTopAbove50 = 0;
                     biomass.DMStemResidueBelow50 = 0;
-                    tempdbl = (double)(stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
-                    if (tempdbl < 0) tempdbl = 0;
-                    biomass.DMBranches = biomass.DMBranches * tempdbl;
-                    biomass.DMNeedles = biomass.DMNeedles * tempdbl;
+                    crownshare = (stemclass.HPW - stemclass.HCR) / (stemclass.Height - stemclass.HCR);
+                    if (crownshare < 0) crownshare = 0;
+                    biomass.DMBranches = biomass.DMBranches * crownshare;
+                    biomass.DMNeedles = biomass.DMNeedles * crownshare;
                 }
                 else
                 {
