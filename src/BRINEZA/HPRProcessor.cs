@@ -1910,14 +1910,14 @@ namespace BRINEZA
                 //Funktionen hittar rätt settingsitem
                 //och anger referens till settingsitemet i XSettingsItem
                 //i processmetoden.
-                string tempstr = "";
-                int tempsi = 0;
-                int tempcount = 0;
-                int tempint = 0;
+                string settingsid = "";
+                int settingsindex = 0;
+                int index = 0;
+                int numberofitems = 0;
                 XNamespace ns = XHPRCMSDoc.Root.Name.Namespace;
                 // A root without schemaVersion throws here. The value is later written to the
                 // BRINEZAVersion export.
-                schemaVersion = XHPRCMSDoc.Root.Attribute("schemaVersion").Value.ToString();
+                schemaVersion = XHPRCMSDoc.Root.Attribute("schemaVersion").Value;
 
 
                 if (XHPRCMSDoc.Root != null)
@@ -1932,31 +1932,31 @@ namespace BRINEZA
                                     if (XObjectDefinition.Element(objns + "Extension").Element(objns + "BRINEZA") != null)
                                         if (XObjectDefinition.Element(objns + "Extension").Element(objns + "BRINEZA").Element(objns + "UseBRINEZASettingsID") != null)
                                         {
-                                            tempstr = XObjectDefinition.Element(objns + "Extension").Element(objns + "BRINEZA").Element(objns + "UseBRINEZASettingsID").Value;
+                                            settingsid = XObjectDefinition.Element(objns + "Extension").Element(objns + "BRINEZA").Element(objns + "UseBRINEZASettingsID").Value;
                                         }
                             }
-                            // An ID that matches no block leaves tempsi at 0, so the first block
-                            // is used without an error.
-                            if (tempstr != "")
+                            // An ID that matches no block leaves settingsindex at 0, so the first
+                            // block is used without an error.
+                            if (settingsid != "")
                             {
-                                tempcount = 0;
+                                index = 0;
                                 foreach (XElement BRINEZASettingsElement in XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings"))
                                 {
-                                    if (tempstr == BRINEZASettingsElement.Element(ns + "BRINEZASettingsID").Value)
+                                    if (settingsid == BRINEZASettingsElement.Element(ns + "BRINEZASettingsID").Value)
                                     {
-                                        tempsi = tempcount;
+                                        settingsindex = index;
                                         break;
                                     }
-                                    tempcount++;
+                                    index++;
                                 }
                             }
-                            tempint = XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(tempsi).Elements(ns + "BRINEZASettingsItem").Count();
+                            numberofitems = XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(settingsindex).Elements(ns + "BRINEZASettingsItem").Count();
 
                             // Item 0 is the default and is used when no geographic item matches.
                             // Copies are taken so that later edits never change the loaded
                             // settings document.
-                            XSettingsItem = new XElement(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(tempsi).Element(ns + "BRINEZASettingsItem"));
-                            XHPRCMSettings = new XElement(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(tempsi));
+                            XSettingsItem = new XElement(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(settingsindex).Element(ns + "BRINEZASettingsItem"));
+                            XHPRCMSettings = new XElement(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(settingsindex));
 
                             double PreviousValue = 0;
                             double PreviousLat = 0;
@@ -1967,8 +1967,8 @@ namespace BRINEZA
                             // block's DefaultCoordinate is used instead.
                             if (meanlat == 0 | meanlong == 0 | numofstems < 10)
                             {
-                                meanlat = double.Parse(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(tempsi).Element(ns + "DefaultCoordinate").Element(ns + "Latitude").Value);
-                                meanlong = double.Parse(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(tempsi).Element(ns + "DefaultCoordinate").Element(ns + "Longitude").Value);
+                                meanlat = double.Parse(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(settingsindex).Element(ns + "DefaultCoordinate").Element(ns + "Latitude").Value);
+                                meanlong = double.Parse(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(settingsindex).Element(ns + "DefaultCoordinate").Element(ns + "Longitude").Value);
                                 // A zero in the default coordinate falls back to fixed values. In
                                 // that case geographic matching is skipped and the default item is
                                 // kept.
@@ -1987,9 +1987,9 @@ namespace BRINEZA
                             {
                                 // Starts at 1 because item 0 is the default already selected
                                 // above.
-                                for (int j = 1; j < tempint; j++) //Loop igenom sä många settings finns, utan 0-an
+                                for (int j = 1; j < numberofitems; j++) //Loop igenom sä många settings finns, utan 0-an
                                 {
-                                    GeographicalArea ga = new GeographicalArea(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(tempsi).Elements(ns + "BRINEZASettingsItem").ElementAt(j));
+                                    GeographicalArea ga = new GeographicalArea(XHPRCMSDoc.Root.Elements(ns + "BRINEZASettings").ElementAt(settingsindex).Elements(ns + "BRINEZASettingsItem").ElementAt(j));
 
                                     if (ga.valid && ga.IsInside(meanlat, meanlong))
                                     {
