@@ -452,7 +452,7 @@ namespace BRINEZA
 
             // The report's own namespace is reused for every element lookup, so all supported
             // message versions are read with the same code.
-            XNamespace ns = (XNamespace)XHPRDoc.Root.Name.NamespaceName;
+            XNamespace ns = XHPRDoc.Root.Name.Namespace;
             foreach (XElement Machine in XHPRDoc.Root.Elements(ns + "Machine")) //måste iterera flera maskiner i processen. De tas i nin ordning
             {
                 // Object definitions are per Machine. Stems of one machine are matched only
@@ -904,7 +904,7 @@ namespace BRINEZA
                             {
                                 // The namespace is taken from the failing stem itself for the
                                 // error lookup.
-                                ns = (XNamespace)Stem.Name.NamespaceName;
+                                ns = Stem.Name.Namespace;
                                 processmessage += "Calculations failed at StemNumber=" + Stem.Element(ns + "StemNumber").Value + " ";
                                 throw new XmlException(processmessage);
                             }
@@ -1131,7 +1131,7 @@ namespace BRINEZA
                     //Run HPR'checks'
                     if (XHPRDoc.Root != null)
                     {
-                        XNamespace ns = (XNamespace)XHPRDoc.Root.Name.NamespaceName;
+                        XNamespace ns = XHPRDoc.Root.Name.Namespace;
                         if (XHPRDoc.Root.Elements(ns + "Machine").Count() > 0)
                         {
                             if ((ValidateHPRMessage())) //test av rot och stam.
@@ -1430,7 +1430,7 @@ namespace BRINEZA
         /// </summary>
         private XElement JoinStems(XElement stem1, XElement stem2)
         {
-            XNamespace ns = (XNamespace)stem1.Name.NamespaceName;
+            XNamespace ns = stem1.Name.Namespace;
             XElement joinedstem = new XElement(stem1);
             if (stem1.Element(ns + "SingleTreeProcessedStem") != null & stem1.Element(ns + "SingleTreeProcessedStem") != null)
             {
@@ -1822,7 +1822,7 @@ namespace BRINEZA
             /// </summary>
             public void AddStem(XElement stem)
             {
-                XNamespace ns = (XNamespace)stem.Name.NamespaceName;
+                XNamespace ns = stem.Name.Namespace;
                 XElement stemcoordinates = stem.Element(ns + "StemCoordinates");
 
 
@@ -1884,10 +1884,9 @@ namespace BRINEZA
                 }
 
                 //Add to species group listan if not allready there.
-                int speciesgroupkey = 0;
                 // The species group must parse as an int. Each new key adds one SpeciesGroupClass,
                 // so the groups appear in order of first use.
-                speciesgroupkey = int.Parse(stem.Element(ns + "SpeciesGroupKey").Value);
+                int speciesgroupkey = int.Parse(stem.Element(ns + "SpeciesGroupKey").Value);
                 //search for species group key
                 SpeciesGroupClass SGC = GetSpeciesGroupClass(speciesgroupkey);
 
@@ -1927,7 +1926,7 @@ namespace BRINEZA
                         {
                             if (XObjectDefinition != null)
                             {
-                                XNamespace objns = (XNamespace)XObjectDefinition.Name.NamespaceName;
+                                XNamespace objns = XObjectDefinition.Name.Namespace;
                                 if (XObjectDefinition.Element(objns + "Extension") != null)
                                     if (XObjectDefinition.Element(objns + "Extension").Element(objns + "BRINEZA") != null)
                                         if (XObjectDefinition.Element(objns + "Extension").Element(objns + "BRINEZA").Element(objns + "UseBRINEZASettingsID") != null)
@@ -2047,7 +2046,7 @@ namespace BRINEZA
             public bool PrepareSettings()
             {
                 string tempstr = "";
-                XNamespace ns = (XNamespace)XObjectDefinition.Name.NamespaceName;
+                XNamespace ns = XObjectDefinition.Name.Namespace;
 
                 IEnumerable<XElement> SpeciesGroupDefinitions = XObjectDefinition.Parent.Elements(ns + "SpeciesGroupDefinition");
                 bool siisnull = false;
@@ -2586,7 +2585,7 @@ namespace BRINEZA
                     if (XSettingsItem.Element(ns + "IncludedProducts") != null)
                     {
                         int productkey = 0;
-                        XNamespace objns = (XNamespace)XMachine.Name.NamespaceName;
+                        XNamespace objns = XMachine.Name.Namespace;
 
                         foreach (var includedproduct in XSettingsItem.Element(ns + "IncludedProducts").Elements(ns + "ProductInfo"))
                         {
@@ -2627,7 +2626,7 @@ namespace BRINEZA
                 XNamespace ns;
                 if (XObjectDefinition != null)
                 {
-                    ns = (XNamespace)XObjectDefinition.Name.NamespaceName;
+                    ns = XObjectDefinition.Name.Namespace;
                     //Ta bort BRINEZA-extension om finns
                     string strcopysettings = "Default";
                     if (XHPRCMSettings.Element(ns + "CopySettings") != null)
@@ -2741,7 +2740,7 @@ namespace BRINEZA
             /// </summary>
             public StemClass PrepareStemClass(XElement stem)
             {
-                XNamespace ns = (XNamespace)stem.Name.NamespaceName;
+                XNamespace ns = stem.Name.Namespace;
                 StemClass StemK = new StemClass();
 
                 int speciesgroupkey = int.Parse(stem.Element(ns + "SpeciesGroupKey").Value);
@@ -2755,8 +2754,7 @@ namespace BRINEZA
                     StemK.Species = SGC.Species;
                 }
 
-                int stemkey = int.Parse(stem.Element(ns + "StemKey").Value);
-                StemK.StemKey = stemkey;
+                StemK.StemKey = int.Parse(stem.Element(ns + "StemKey").Value);
 
                 // ProcessingCategory text must match a StemClass.ProcessingCategories member name.
                 StemK.ProcessingCategory = (StemClass.ProcessingCategories)Enum.Parse(typeof(StemClass.ProcessingCategories), stem.Element(ns + "ProcessingCategory").Value);
@@ -3218,7 +3216,7 @@ namespace BRINEZA
                 {
                     bool calcedsomething = false;
                     bool hasstemvalues = false;
-                    XNamespace ns = (XNamespace)stem.Name.NamespaceName;
+                    XNamespace ns = stem.Name.Namespace;
                     XElement xresults = new XElement(ns + "BRINEZAResults");
                     XElement xstemvalues = new XElement(ns + "StemInfo");
 
@@ -3884,7 +3882,7 @@ namespace BRINEZA
             {
                 if (stem != null)
                 {
-                    XNamespace ns = (XNamespace)stem.Name.NamespaceName;
+                    XNamespace ns = stem.Name.Namespace;
                     //Ta bort eventuellt existerande BRINEZAResults
                     if (stem.Element(ns + "Extension") == null)
                     {
