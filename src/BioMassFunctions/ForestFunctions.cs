@@ -858,7 +858,7 @@ namespace BioMassFunctions {
 
 		//'Repola 2008 Equation 7
 		public double Repola2008Eq7BirchStemWood(StemClass stem) {
-			double BirchBranchesBiomass = 0;
+			double BirchStemWoodBiomass = 0;
 		    double DBH = stem.DBH; // DBH, mm
 			double Height = stem.Height; // cm
 
@@ -869,8 +869,8 @@ namespace BioMassFunctions {
 
 				double Z = 2 + 1.25 * DBH;
 
-				BirchBranchesBiomass = Math.Exp(-4.879 + 9.651 * (Z / (Z + 12)) + 1.012 * Math.Log(Height) + 0.004035);
-				return BirchBranchesBiomass;
+				BirchStemWoodBiomass = Math.Exp(-4.879 + 9.651 * (Z / (Z + 12)) + 1.012 * Math.Log(Height) + 0.004035);
+				return BirchStemWoodBiomass;
 			} else return 0;
 		}
 
@@ -975,7 +975,7 @@ namespace BioMassFunctions {
 
 		//'Repola 2009 Equation 4
 		public double Repola2009Eq4PineStemWood(StemClass stem) {
-			double PineBranchBiomass = 0;
+			double PineStemWoodBiomass = 0;
 		    double DBH = stem.DBH; // DBH, mm
 			double Height = stem.Height; // cm
 
@@ -986,8 +986,8 @@ namespace BioMassFunctions {
 
 				double Z = 2 + 1.25 * DBH;
 
-				PineBranchBiomass = Math.Exp(-3.721 + 8.103 * (Z / (Z + 14)) + 5.066 * (Height / (Height + 12)) + 0.0055);
-				return PineBranchBiomass;
+				PineStemWoodBiomass = Math.Exp(-3.721 + 8.103 * (Z / (Z + 14)) + 5.066 * (Height / (Height + 12)) + 0.0055);
+				return PineStemWoodBiomass;
 			} else return 0;
 		}
 
@@ -1029,7 +1029,7 @@ namespace BioMassFunctions {
 
 		//'Repola 2009 Equation 8
 		public double Repola2009Eq8PineDeadBranches(StemClass stem) {
-			double PineStemBarkBiomass = 0;
+			double PineDeadBranchesBiomass = 0;
 		    double DBH = stem.DBH; // DBH, mm
 
 			if(DBH > 0) {
@@ -1037,8 +1037,8 @@ namespace BioMassFunctions {
 
 				double Z = 2 + 1.25 * DBH;
 
-				PineStemBarkBiomass = 0.911 * Math.Exp(-5.201 + 10.574 * (Z / (Z + 16)));
-				return PineStemBarkBiomass;
+				PineDeadBranchesBiomass = 0.911 * Math.Exp(-5.201 + 10.574 * (Z / (Z + 16)));
+				return PineDeadBranchesBiomass;
 			} else return 0;
 		}
 
@@ -1092,7 +1092,7 @@ namespace BioMassFunctions {
 
 		//'Repola 2009 Equation 12
 		public double Repola2009Eq12SpruceStemWood(StemClass stem) {
-			double SpruceBranchBiomass = 0;
+			double SpruceStemWoodBiomass = 0;
 		    double DBH = stem.DBH; // DBH, mm
 		    double Height = stem.Height; // cm
 
@@ -1102,8 +1102,8 @@ namespace BioMassFunctions {
 				Height = Height / 100; // m
 
 				double Z = 2 + 1.25 * DBH;
-				SpruceBranchBiomass = Math.Exp(-3.555 + 8.042 * (Z / (Z + 14)) + 0.869 * Math.Log(Height) + 0.015 * Height + 0.009);
-				return SpruceBranchBiomass;
+				SpruceStemWoodBiomass = Math.Exp(-3.555 + 8.042 * (Z / (Z + 14)) + 0.869 * Math.Log(Height) + 0.015 * Height + 0.009);
+				return SpruceStemWoodBiomass;
 			} else return 0;
 		}
 
@@ -1229,8 +1229,7 @@ namespace BioMassFunctions {
 				// cumulative length passes BH and that log's top diameter is used.
 				if(L2 <= stem.BH) {
 					int n = 0;
-					foreach(LogClass tempVar in stem.Logs) {
-						LogClass log = tempVar;
+					foreach(LogClass log in stem.Logs) {
 						n += log.Length;
 						if(n > stem.BH) {
 							D1 = log.DiaTOB;
@@ -1246,10 +1245,10 @@ namespace BioMassFunctions {
 					L1 = stem.BH;
 				} else if(stem.Logs[0].DiaMOB > 0 & stem.Logs[0].DiaMOB != L2) {
 					D2 = stem.Logs[0].DiaMOB;
-					L1 = (double) (stem.Logs[0].Length * 0.5);
+					L1 = stem.Logs[0].Length * 0.5;
 				} else {
 					D2 = stem.Logs[0].DiaTOB;
-					L1 = (double) (stem.Logs[0].Length * 0.5);
+					L1 = stem.Logs[0].Length * 0.5;
 				}
 				// Returns 0 when the two points coincide, which would divide by zero.
 				if(L2 - L1 == 0)
@@ -1271,12 +1270,12 @@ namespace BioMassFunctions {
 				LogClass log = stem.Logs[i];
 				if(log.Length > 0) {
 					if(log.DiaMOB > 0 & log.DiaMOB > log.DiaTOB)
-						Dpwl = (double) ((double) log.DiaTOB + (log.DiaMOB - log.DiaTOB) / (0.5 * (double) log.Length) * 100);
+						Dpwl = log.DiaTOB + (log.DiaMOB - log.DiaTOB) / (0.5 * log.Length) * 100;
 					else if(log.DiaBOB > 0 & log.DiaBOB > log.DiaTOB)
 						Dpwl = log.DiaTOB + ((log.DiaBOB - log.DiaTOB) / (double)log.Length) * 100;
 					else if(i > 0 && stem.Logs[i - 1].DiaTOB > 0 && stem.Logs[i - 1].DiaTOB > log.DiaTOB)
 						Dpwl = log.DiaTOB + ((stem.Logs[i - 1].DiaTOB - log.DiaTOB) / (double)log.Length) * 100;
-					else if(i == 0 && stem.DBH > 0 && stem.BH > 0 && (double) log.Length > stem.BH)
+					else if(i == 0 && stem.DBH > 0 && stem.BH > 0 && log.Length > stem.BH)
 						Dpwl = log.DiaTOB + (stem.DBH - log.DiaTOB) / ((double)log.Length - (double) stem.BH) * 100;
 					else
 						return 0;
@@ -1325,13 +1324,13 @@ namespace BioMassFunctions {
 					//'-------------------------------------------------------------------
 					//'Cone volume function Kellomäki et al 1979, for topAbove
 					//'-------------------------------------------------------------------
-					return (double)(Math.Pow(Limit, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50) * (double)DryDens / 1000.0);
+					return Math.Pow(Limit, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50) * DryDens / 1000.0;
 				}
 				//'-------------------------------------------------------------------
 				//'Cone volume function Kellomäki et al 1979, for bottomLimit
 				//'-------------------------------------------------------------------
 				else if(DPW > Limit)
-					return (double)((Math.Pow(DPW, 2) * Math.PI / 4 * 1.0 / 3.0 * HPW - Math.Pow(0.5, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50)) * (double)DryDens / 1000.0);
+					return (Math.Pow(DPW, 2) * Math.PI / 4 * 1.0 / 3.0 * HPW - Math.Pow(Limit, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50)) * DryDens / 1000.0;
 				else
 					return 0;
 			} else return 0;
@@ -1357,13 +1356,13 @@ namespace BioMassFunctions {
 					//'-------------------------------------------------------------------
 					//'Cone volume function Kellomäki et al 1979, for topAbove
 					//'-------------------------------------------------------------------
-					return (double)(Math.Pow(Limit, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50) * (double)DryDens / 1000.0);
+					return Math.Pow(Limit, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50) * DryDens / 1000.0;
 				}
 				//'-------------------------------------------------------------------
 				//'Cone volume function Kellomäki et al 1979, for bottomLimit
 				//'-------------------------------------------------------------------
 				else if(DPW > Limit)
-					return (double)((Math.Pow(DPW, 2) * Math.PI / 4 * 1.0 / 3.0 * HPW - Math.Pow(Limit, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50)) * (double)DryDens / 1000.0);
+					return (Math.Pow(DPW, 2) * Math.PI / 4 * 1.0 / 3.0 * HPW - Math.Pow(Limit, 2) * Math.PI / 4 * 1.0 / 3.0 * (HPW - H50)) * DryDens / 1000.0;
 				else
 					return 0;
 			} else return 0;
@@ -1375,7 +1374,7 @@ namespace BioMassFunctions {
 		public double HCRPine(StemClass stem) {
 			// Crown base height in cm from DBH in mm and Height in cm: the crown length in metres
 			// is subtracted from the height. Never negative.
-			Double hcr = 100 * ((double)stem.Height * .01 - (2.396 * stem.DBH + 19.2 * (double)stem.Height * 0.01) / 100);
+			double hcr = 100 * (stem.Height * .01 - (2.396 * stem.DBH + 19.2 * stem.Height * 0.01) / 100);
 			if(hcr > 0)
 				return hcr;
 			else
@@ -1386,7 +1385,7 @@ namespace BioMassFunctions {
 		//'Crown base height function
 		//'-------------------------------------------------------------------
 		public double HCRSpruce(StemClass stem) {
-			Double hcr = 100 * ((double)stem.Height * .01 - (2.5694 * stem.DBH + 37.53 * (double)stem.Height * 0.01) / 100);
+			double hcr = 100 * (stem.Height * .01 - (2.5694 * stem.DBH + 37.53 * stem.Height * 0.01) / 100);
 			if(hcr > 0)
 				return hcr;
 			else
@@ -1405,7 +1404,7 @@ namespace BioMassFunctions {
 			// Height in cm of the top log's scaling point. The regression gives dm, then z is
 			// multiplied by 10. L is the diameter 200 cm from the butt, S the pulpwood height in
 			// dm, D the pulpwood diameter and J the diameter 1 m below.
-			double S = (double) stem.HPW / 10.0; // dm
+			double S = stem.HPW / 10.0; // dm
 			double D = stem.DPW; // mm
 			double J = DPWL(stem); // mm
 			double z = 0;
@@ -1463,7 +1462,7 @@ namespace BioMassFunctions {
 			//Koivukuorellisen puutavaran latvanlaskentayhtälö
 			double L = DXB(stem, 100); // mm
 			// Same scheme with the birch coefficients.
-			double S = (double) stem.HPW / 10.0; // dm
+			double S = stem.HPW / 10.0; // dm
 			double D = stem.DPW; // mm
 			double J = DPWL(stem); // mm
 			double z = 0;
@@ -1492,7 +1491,7 @@ namespace BioMassFunctions {
 			return Math.Log((1 + x) / (1 - x)) / 2;
 		}
 
-		//Converts WGS84 coordinates to Finnish RT90 coordinates
+		//Converts WGS84 coordinates to Swedish RT90 coordinates
 		public bool Convert_RT90(double lat, double lon, ref double x, ref double y, ref double h) {
 			try {
 				double z;
@@ -1590,15 +1589,14 @@ namespace BioMassFunctions {
 			int NumOfStems) {
 			int NumOfStemsFirstArea;
 			int i;
-			double dHalfY;
-			int HalfY;
+			double dHalf;
 			int HalfX;
-			int iPosX;
-			int iPosY;
-			int lPrevPos;
-			int iPrevDist;
+			int HalfY;
+			int LowerPos;
+			int UpperPos;
+			int PrevNumOfStemsFirstArea;
+			int PrevHalf;
 			int TargetNumOfStems;
-			int j;
 			List<IntRectangle> Areas, NewAreas;
 			IntRectangle A1 = new IntRectangle();
 			IntRectangle A2 = new IntRectangle();
@@ -1622,92 +1620,90 @@ namespace BioMassFunctions {
 			// Jaetaan alue kahtia pitemmälle sivulle piirrettävällä suoralla
 			if(Area.x1 - Area.x0 > Area.y1 - Area.y0) {
 				NumOfStemsFirstArea = 0;
-				lPrevPos = NumOfStemsFirstArea;
-				iPosX = Area.x0;
-				// iPosX and iPosY hold the search bounds along the x axis here, despite their
-				// names; the else branch reuses them for y.
-				iPosY = Area.x1;
+				PrevNumOfStemsFirstArea = NumOfStemsFirstArea;
+				LowerPos = Area.x0;
+				UpperPos = Area.x1;
 				TargetNumOfStems = (int) Math.Round((double) NumOfStems / 2);
 
-				dHalfY = ((double) iPosY - (double) iPosX) / 2.0;
-				HalfY = (int) (iPosX + Math.Round(dHalfY));
+				dHalf = (UpperPos - LowerPos) / 2.0;
+				HalfX = (int) (LowerPos + Math.Round(dHalf));
 				foreach(KeyValuePair<Point, IList<int>> Plot in StemArray)
-					if(Plot.Key.X >= Area.x0 & Plot.Key.X <= HalfY & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= Area.y1)
+					if(Plot.Key.X >= Area.x0 & Plot.Key.X <= HalfX & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= Area.y1)
 						NumOfStemsFirstArea += Plot.Value.Count;
 				// Placeholder before the loop; the loop overwrites it with a real cut on its first
 				// pass, which always runs when the span is 3 or more.
-				iPrevDist = 1;
+				PrevHalf = 1;
 				// Jaetaan alue siten että saadaan lähelle puidenmäärä kahdella jaolla
-				while(iPosY - iPosX >= 3) {
-					iPrevDist = HalfY;
-					lPrevPos = NumOfStemsFirstArea;
-					dHalfY = ((double) iPosY - (double) iPosX) / 2.0;
-					HalfY = (int) (iPosX + Math.Round(dHalfY));
+				while(UpperPos - LowerPos >= 3) {
+					PrevHalf = HalfX;
+					PrevNumOfStemsFirstArea = NumOfStemsFirstArea;
+					dHalf = (UpperPos - LowerPos) / 2.0;
+					HalfX = (int) (LowerPos + Math.Round(dHalf));
 					NumOfStemsFirstArea = 0;
 					foreach(KeyValuePair<Point, IList<int>> Plot in StemArray)
-						if(Plot.Key.X >= Area.x0 & Plot.Key.X <= HalfY & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= Area.y1)
+						if(Plot.Key.X >= Area.x0 & Plot.Key.X <= HalfX & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= Area.y1)
 							NumOfStemsFirstArea += Plot.Value.Count;
 					if(NumOfStemsFirstArea < TargetNumOfStems)
-						iPosX = HalfY;
+						LowerPos = HalfX;
 					else
-						iPosY = HalfY;
+						UpperPos = HalfX;
 				}
 				// Tarkistetaan etteivät alueet ole kummittakaan puolet
-				if(Math.Abs(TargetNumOfStems - lPrevPos) < Math.Abs(TargetNumOfStems - NumOfStemsFirstArea)) {
-					NumOfStemsFirstArea = lPrevPos;
-					HalfY = iPrevDist;
+				if(Math.Abs(TargetNumOfStems - PrevNumOfStemsFirstArea) < Math.Abs(TargetNumOfStems - NumOfStemsFirstArea)) {
+					NumOfStemsFirstArea = PrevNumOfStemsFirstArea;
+					HalfX = PrevHalf;
 				}
 				A1.x0 = Area.x0;
 				A1.y0 = Area.y0;
-				A1.x1 = HalfY;
+				A1.x1 = HalfX;
 				A1.y1 = Area.y1;
 
 				// The cut column or row belongs to A1 only, so A2 starts one past it and no cell
 				// is counted twice.
-				A2.x0 = HalfY + 1;
+				A2.x0 = HalfX + 1;
 				A2.y0 = Area.y0;
 				A2.x1 = Area.x1;
 				A2.y1 = Area.y1;
 			} else { // Jaetaan alue kahtia pitkälle sivulle piirrettävällä suoralla
 				NumOfStemsFirstArea = 0;
-				lPrevPos = NumOfStemsFirstArea;
-				iPosX = Area.y0;
-				iPosY = Area.y1;
+				PrevNumOfStemsFirstArea = NumOfStemsFirstArea;
+				LowerPos = Area.y0;
+				UpperPos = Area.y1;
 				TargetNumOfStems = (int) Math.Round((double) NumOfStems / 2);
 
-				dHalfY = ((double) iPosY - (double) iPosX) / 2.0;
-				HalfX = (int) (iPosX + Math.Round(dHalfY));
+				dHalf = (UpperPos - LowerPos) / 2.0;
+				HalfY = (int) (LowerPos + Math.Round(dHalf));
 				foreach(KeyValuePair<Point, IList<int>> Plot in StemArray)
-					if(Plot.Key.X >= Area.x0 & Plot.Key.X <= Area.x1 & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= HalfX)
+					if(Plot.Key.X >= Area.x0 & Plot.Key.X <= Area.x1 & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= HalfY)
 						NumOfStemsFirstArea += Plot.Value.Count;
-				iPrevDist = HalfX;
+				PrevHalf = HalfY;
 				// Jaetaan alue siten että saadaan lähelle puidenmäärä kahdella jaolla
-				while(iPosY - iPosX >= 3) {
-					lPrevPos = NumOfStemsFirstArea;
-					iPrevDist = HalfX;
-					dHalfY = ((double) iPosY - (double) iPosX) / 2.0;
-					HalfX = (int) (iPosX + Math.Round(dHalfY));
+				while(UpperPos - LowerPos >= 3) {
+					PrevNumOfStemsFirstArea = NumOfStemsFirstArea;
+					PrevHalf = HalfY;
+					dHalf = (UpperPos - LowerPos) / 2.0;
+					HalfY = (int) (LowerPos + Math.Round(dHalf));
 					NumOfStemsFirstArea = 0;
 					foreach(KeyValuePair<Point, IList<int>> Plot in StemArray)
-						if(Plot.Key.X >= Area.x0 & Plot.Key.X <= Area.x1 & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= HalfX)
+						if(Plot.Key.X >= Area.x0 & Plot.Key.X <= Area.x1 & Plot.Key.Y >= Area.y0 & Plot.Key.Y <= HalfY)
 							NumOfStemsFirstArea += Plot.Value.Count;
 					if(NumOfStemsFirstArea < TargetNumOfStems)
-						iPosX = HalfX;
+						LowerPos = HalfY;
 					else
-						iPosY = HalfX;
+						UpperPos = HalfY;
 				}
 				// Tarkistetaan etteivät alueet ole kummittakaan puolet
-				if(Math.Abs(TargetNumOfStems - lPrevPos) < Math.Abs(TargetNumOfStems - NumOfStemsFirstArea)) {
-					NumOfStemsFirstArea = lPrevPos;
-					HalfX = iPrevDist;
+				if(Math.Abs(TargetNumOfStems - PrevNumOfStemsFirstArea) < Math.Abs(TargetNumOfStems - NumOfStemsFirstArea)) {
+					NumOfStemsFirstArea = PrevNumOfStemsFirstArea;
+					HalfY = PrevHalf;
 				}
 				A1.x0 = Area.x0;
 				A1.y0 = Area.y0;
 				A1.x1 = Area.x1;
-				A1.y1 = HalfX;
+				A1.y1 = HalfY;
 
 				A2.x0 = Area.x0;
-				A2.y0 = HalfX + 1;
+				A2.y0 = HalfY + 1;
 				A2.x1 = Area.x1;
 				A2.y1 = Area.y1;
 			}
@@ -1725,7 +1721,6 @@ namespace BioMassFunctions {
 
 
 				if(NewAreas.Count > 0) {
-					j = Areas.Count;
 					for(i = 0; i < NewAreas.Count; i++)
 						Areas.Add(NewAreas[i]);
 				}
