@@ -2197,7 +2197,6 @@ namespace BRINEZA
                             if (SGC.SpeciesGroupKey.ToString() == SpGrpDef.Element(ns + "SpeciesGroupKey").Value)
                             {
                                 //kolla om speciesgroup från StemList finns i brinezaSettingsItemet.
-                                bool sgfound = false;
 
                                 //Konfigurerbara speciesgroupidentiteten
                                 tempstr = "";
@@ -2227,7 +2226,6 @@ namespace BRINEZA
                                     // HPRCMSGDefined false. Its stems then get no biomass results.
                                     if (tempstr == BRINEZASpeciesGroup.Element(ns + "SpeciesGroupInfo").Value)
                                     {
-                                        sgfound = true;
                                         SGC.HPRCMSGDefined = true;
                                         SGC.DBHHeight = int.Parse(SpGrpDef.Element(ns + "DBHHeight").Value);
                                         // A breast height outside 100–150 is replaced with 120, in
@@ -2885,16 +2883,16 @@ namespace BRINEZA
                             }
                             else log.ProductKey = -1;
 
-                            var tempcoll = from el in LogElement.Descendants(ns + "LogVolume")
-                                           where (string)el.Attribute("logVolumeCategory") == "m3sob"
-                                           select el;
+                            var logvolumes = from el in LogElement.Descendants(ns + "LogVolume")
+                                             where (string)el.Attribute("logVolumeCategory") == "m3sob"
+                                             select el;
                             // Logs without an m3sob or m3sub volume add 0 to the stem totals.
-                            if (tempcoll.Count() > 0) log.Volume = double.Parse(tempcoll.First().Value);
+                            if (logvolumes.Count() > 0) log.Volume = double.Parse(logvolumes.First().Value);
 
-                            tempcoll = from el in LogElement.Descendants(ns + "LogVolume")
-                                       where (string)el.Attribute("logVolumeCategory") == "m3sub"
-                                       select el;
-                            if (tempcoll.Count() > 0) log.VolumeUB = double.Parse(tempcoll.First().Value);
+                            logvolumes = from el in LogElement.Descendants(ns + "LogVolume")
+                                         where (string)el.Attribute("logVolumeCategory") == "m3sub"
+                                         select el;
+                            if (logvolumes.Count() > 0) log.VolumeUB = double.Parse(logvolumes.First().Value);
 
                             StemK.Logs.Add(log);
 
